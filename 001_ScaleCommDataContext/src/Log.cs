@@ -41,7 +41,7 @@ namespace ScaleComm.DataContext
 		/// </summary>
 		public enum LogType
 		{
-			Notification,
+			Information,
 			Exception
 		}
 		#endregion
@@ -55,7 +55,7 @@ namespace ScaleComm.DataContext
 		/// </summary>
 		public static bool CreateLog(string message, ScaleCommDataContext context =null)
 		{
-			return CreateLog(LogType.Notification, message);
+			return CreateLog(LogType.Information, message);
 		}
 
 		public static bool CreateLog(Exception ex, ScaleCommDataContext context = null)

@@ -6,9 +6,8 @@ using System.Linq;
 using System.Reflection;
 using System.ComponentModel.DataAnnotations.Schema;
 using SydaRen.CommonComponents.Helpers;
-using SydaRen.CommonComponents.Classes;
 using System.Net;
-using SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper;
+using static SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper;
 
 namespace ScaleComm.DataContext
 {

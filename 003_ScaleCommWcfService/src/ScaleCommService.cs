@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -114,6 +114,16 @@ namespace ScaleComm.WcfService
 
         }
 
+        public WcfSalesReceipt RecieveLastReceipts(int numberOfReceipts)
+        {
+            WcfSalesReceipt retVal = null;
+            using (Sales sl = new Sales())
+            {
+                retVal = sl.RecieveLastReceipts(numberOfReceipts);
+            }
+            return retVal;
+        }
+
         public WcfSalesReceipt[] RecieveSaleReceiptsByTime(DateTime salesTimeFrom, DateTime salesTimeTo)
         {
             WcfSalesReceipt[] retVal = null;
@@ -219,6 +229,16 @@ namespace ScaleComm.WcfService
             using (Sales sl = new Sales())
             {
                 retVal = sl.GetScales();
+            }
+            return retVal;
+        }
+
+        public WcfScale[] GetScaleByBooth(int boothCode)
+        {
+            WcfScale[] retVal = null;
+            using (Sales sl = new Sales())
+            {
+                retVal = sl.GetWcfScalesByBooth(new int[] { boothCode });
             }
             return retVal;
         }

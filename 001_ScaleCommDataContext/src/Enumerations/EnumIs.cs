@@ -18,10 +18,10 @@ namespace ScaleComm.DataContext.Enumerations
 
 	public enum SendStatus
 	{
-		Stored=0,
-		Sent=1,
-		Queded=2,
-		Failed=3
+		Pending=0,
+		Success=1,
+		Queued=2,
+		Failure=3
 	}
 
 	public enum ScaleModel

@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
@@ -129,7 +129,7 @@ namespace ScaleComm.WcfService.Business
                 // The new batch number is one more than the highest one stored; with no ScaleItems
                 // at all, Max returns null, which becomes 0, so the first batch is 1. Each call of
                 // SyncScaleItem shares one batch number across all scales.
-                var batchNumber = Context.ScaleItems.Select(c => c.BatchNumber).Max() ?? 0;
+                var batchNumber = Context.ScaleItems.Select(c => (int?)c.BatchNumber).Max() ?? 0;
                 batchNumber += 1;
 
                 foreach (WcfScale scale in scales)
@@ -271,7 +271,7 @@ namespace ScaleComm.WcfService.Business
             Context.SaveChanges();
             // A single item sync takes a new batch number of its own, one above the stored
             // maximum.
-            var batchNumber =  Context.ScaleItems.Select(c => c.BatchNumber).Max() ?? 0;
+            var batchNumber =  Context.ScaleItems.Select(c => (int?)c.BatchNumber).Max() ?? 0;
             batchNumber += 1;
 
             var scaleItem = new ScaleItem
@@ -357,7 +357,7 @@ namespace ScaleComm.WcfService.Business
                 items[0].type = Convert.ToInt32(scaleItem.Item.Type);
                 items[0].VATType = scaleItem.Item.VatType;
 
-                result = scaleWrapper.ItemSend(scales, items,false,0,ref message);
+                result = scaleWrapper.ItemSend(scales, items,false,0,out message);
             }
 
             return result;
@@ -417,7 +417,7 @@ namespace ScaleComm.WcfService.Business
                     diblItems[j].type = Convert.ToInt32(items[j].Type);
                     diblItems[j].VATType = items[j].VATType;
                 }
-                result = scaleWrapper.ItemSend(diblScales, diblItems, false, 0, ref message);
+                result = scaleWrapper.ItemSend(diblScales, diblItems, false, 0, out message);
             }
 
             return result;
@@ -1061,9 +1061,28 @@ namespace ScaleComm.WcfService.Business
                     .Where(c => c.Scale.Code == barCode.ScaleCode && c.Total == barCode.TotalPrice && c.ReceiptNumber == barCode.ReceiptNumber)
                     .OrderByDescending(c => c.ScaleSalesTime).FirstOrDefault();
 
-                if (salesReceipt == null)
-                    return null;
+                receipt = ToWcfSalesReceipt(salesReceipt);
+            }
+            return receipt;
+        }
 
+        /// <summary>
+        /// The numberOfReceipts-th most recently received receipt, 1 being the last one; null when
+        /// fewer receipts are stored.
+        /// </summary>
+        public WcfSalesReceipt RecieveLastReceipts(int numberOfReceipts)
+        {
+            var salesReceipt = Context.SalesReceipt.Include("Scale")
+                .OrderByDescending(c => c.Id).Skip(numberOfReceipts - 1).FirstOrDefault();
+
+            return ToWcfSalesReceipt(salesReceipt);
+        }
+
+        private WcfSalesReceipt ToWcfSalesReceipt(SalesReceipt salesReceipt)
+        {
+            WcfSalesReceipt receipt = null;
+            if (salesReceipt != null)
+            {
                 receipt = new WcfSalesReceipt
                 {
                     DicountAmount = salesReceipt.DicountAmount,

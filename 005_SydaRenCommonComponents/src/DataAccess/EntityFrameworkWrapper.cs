@@ -22,6 +22,9 @@ namespace SydaRen.CommonComponents.DataAccess
                 Unique,
                 Primary,
                 Unknown,
+                DeleteReferenceError = ForeignKey,
+                UniqueIndexError = Unique,
+                UniqueError = Primary,
             }
 
             public EFException(Exception ex)

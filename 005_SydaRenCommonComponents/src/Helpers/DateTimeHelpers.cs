@@ -114,7 +114,9 @@ namespace SydaRen.CommonComponents.Helpers
         {
             Current,
             Start,
-            End
+            End,
+            StartTime = Start,
+            EndTime = End
         }
 
         /// <summary>
