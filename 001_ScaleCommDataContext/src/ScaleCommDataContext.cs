@@ -187,6 +187,22 @@ namespace ScaleComm.DataContext
 		{
 			try
 			{
+				// The stored procedures through which Sales.SaveReceipts stores received receipts.
+				Database.ExecuteSqlCommand(@"CREATE PROCEDURE [dbo].[Sp_Insertsalesreceipt]
+	@TimeCreated datetime, @TimeModified datetime, @ServerSalesTime datetime, @ScaleSalesTime datetime,
+	@ReceiptNumber int, @Total float, @DicountPercent float, @DicountAmount float, @IsRead bit, @Scale_Id int
+AS
+	INSERT INTO [dbo].[SalesReceipts] ([TimeCreated], [TimeModified], [ServerSalesTime], [ScaleSalesTime],
+		[ReceiptNumber], [Total], [DicountPercent], [DicountAmount], [IsRead], [Scale_Id])
+	VALUES (@TimeCreated, @TimeModified, @ServerSalesTime, @ScaleSalesTime,
+		@ReceiptNumber, @Total, @DicountPercent, @DicountAmount, @IsRead, @Scale_Id)");
+				Database.ExecuteSqlCommand(@"CREATE PROCEDURE [dbo].[Sp_InsertReceiptItem]
+	@TimeCreated datetime, @TimeModified datetime, @Quantity float, @TotalPrice float, @UnitPrice float,
+	@Item_Id int, @SalesReceipt_Id int
+AS
+	INSERT INTO [dbo].[ReceiptItems] ([TimeCreated], [TimeModified], [Quantity], [TotalPrice], [UnitPrice],
+		[Item_Id], [SalesReceipt_Id])
+	VALUES (@TimeCreated, @TimeModified, @Quantity, @TotalPrice, @UnitPrice, @Item_Id, @SalesReceipt_Id)");
 			}
 			catch (Exception)
 			{
@@ -221,7 +237,7 @@ namespace ScaleComm.DataContext
 							SendMaxRetryCount = 10, 
 							SendTimerEnabled = false, 
 							SendTimerIntervalSeconds = Convert.ToInt32(new TimeSpan(0, 1, 0).TotalSeconds),
-							ServerIpAddress = ips!=null?ips.FirstOrDefault().ToString():"127.0.0.1",
+							ServerIpAddress = ips.Length>0?ips.FirstOrDefault().ToString():"127.0.0.1",
 							License = Enumerations.LicenseType.Developer	,
 							TrialDays = "0",
 							TrialStat = TrialStatus.Initial,
@@ -239,7 +255,7 @@ namespace ScaleComm.DataContext
 					{
 						// ServerIpAddress is refreshed from the active addresses on every load, so
 						// a stored value does not survive a restart.
-						cfg.ServerIpAddress = ips != null ? ips.FirstOrDefault().ToString() : "127.0.0.1";
+						cfg.ServerIpAddress = ips.Length > 0 ? ips.FirstOrDefault().ToString() : "127.0.0.1";
 					}
 					context.SaveChanges();
 				}

@@ -8,6 +8,7 @@ using ScaleComm.DataContext;
 using ScaleComm.WcfService;
 using ScaleComm.WcfService.Business;
 using System.Timers;
+using System.Transactions;
 
 namespace ScaleComm.WinService
 {
@@ -236,6 +237,9 @@ namespace ScaleComm.WinService
 		        this.restServiceHost.AddServiceEndpoint(typeof(IScaleCommRESTService), new WebHttpBinding(), String.Empty);
 
                 this.restServiceHost.Open();
+                // Mono's channel listener leaves an uncompleted ambient transaction on the thread
+                // that opens a host; the database work that follows must not join it.
+                Transaction.Current = null;
             }
             catch (Exception ex)
             {
@@ -279,6 +283,7 @@ namespace ScaleComm.WinService
                 this.wcfServiceHost.AddServiceEndpoint("IMetadataExchange", System.ServiceModel.Description.MetadataExchangeBindings.CreateMexHttpBinding(), "mex");
 
                 this.wcfServiceHost.Open();
+                Transaction.Current = null;
             }
             catch (Exception ex)
             {

@@ -1377,8 +1377,8 @@ namespace ScaleComm.WcfService.Business
                     Context.Configurations.Add(dbConfig);
                 }
 
-                // Changes to dbConfig are not saved to the database here; they only replace the
-                // in-memory default for as long as the process runs.
+                // The row is saved, then replaces the in-memory default.
+                Context.SaveChanges();
                 ScaleCommDataContext.DefaultConfiguration = dbConfig;
             }
             catch (Exception e)
