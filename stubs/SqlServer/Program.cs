@@ -98,9 +98,9 @@ public class Session
         {
             while (true)
             {
-                var (type, status, body) = ReadMessage();
+                var (sid, type, status, body) = ReadMessage();
                 if (body == null) break;
-                if (Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1") Console.WriteLine($"message {type} status {status} from {client.Client.RemoteEndPoint}" + (type == TransactionManager ? $" request {BitConverter.ToUInt16(body, BitConverter.ToInt32(body, 0))}" : ""));
+                if (Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1") Console.WriteLine($"message {type} status {status} session {sid} from {client.Client.RemoteEndPoint}");
                 var reply = new TdsWriter();
                 // A pooled connection comes back with the reset flag: it starts over as a new login,
                 // keeping its transaction where the flag says so.
@@ -111,9 +111,9 @@ public class Session
                 }
                 switch (type)
                 {
-                    case PreLogin: AnswerPreLogin(reply); break;
+                    case PreLogin: AnswerPreLogin(body, reply); break;
                     case Login7:
-                        if (!AnswerLogin(body, reply)) { Send(reply); return; }
+                        if (!AnswerLogin(body, reply)) { Send(sid, reply); return; }
                         break;
                     case Batch: AnswerBatch(body, reply); break;
                     case Rpc: AnswerRpc(body, reply); break;
@@ -121,7 +121,7 @@ public class Session
                     case Attention: reply.Done(0x0020, 0); break;
                     default: reply.Error(new SqlError($"TDS message type {type} is not supported")); reply.Done(0x0002, 0); break;
                 }
-                Send(reply);
+                Send(sid, reply);
             }
         }
         catch (IOException) { }
@@ -134,25 +134,59 @@ public class Session
         }
     }
 
-    private (byte, byte, byte[]) ReadMessage()
+    // With MARS, every TDS packet after PRELOGIN travels in an SMP packet of one session.
+    private const byte Smp = 0x53, SmpSyn = 0x01, SmpAck = 0x02, SmpData = 0x08;
+    private readonly Dictionary<ushort, (MemoryStream body, byte status)> partial = new Dictionary<ushort, (MemoryStream, byte)>();
+    private readonly Dictionary<ushort, uint> received = new Dictionary<ushort, uint>();
+    private readonly Dictionary<ushort, uint> sent = new Dictionary<ushort, uint>();
+
+    private (ushort, byte, byte, byte[]) ReadMessage()
     {
-        var body = new MemoryStream();
-        byte type = 0, status = 0, first = 0;
-        bool started = false;
         while (true)
         {
             var header = ReadExactly(8);
-            if (header == null) return (0, 0, null);
-            type = header[0];
-            if (!started) { first = header[1]; started = true; }
-            status = header[1];
-            int length = (header[2] << 8) | header[3];
-            var data = ReadExactly(length - 8);
-            if (data == null) return (0, 0, null);
-            body.Write(data);
-            if ((status & 0x01) != 0) break;
+            if (header == null) return (0, 0, 0, null);
+            ushort sid = 0;
+            if (header[0] == Smp)
+            {
+                var rest = ReadExactly(8);
+                if (rest == null) return (0, 0, 0, null);
+                byte flags = header[1];
+                sid = BitConverter.ToUInt16(header, 2);
+                var payload = ReadExactly(BitConverter.ToInt32(header, 4) - 16);
+                if (payload == null) return (0, 0, 0, null);
+                if ((flags & SmpSyn) != 0)
+                {
+                    received[sid] = sent[sid] = 0;
+                    SendSmp(sid, SmpAck, Array.Empty<byte>());
+                }
+                if ((flags & SmpData) == 0) continue;
+                // Keep the client's window for this session open well ahead of what it sent.
+                if (++received[sid] % 500 == 0) SendSmp(sid, SmpAck, Array.Empty<byte>());
+                header = payload[..8];
+                payload = payload[8..];
+                Append(sid, header, payload);
+            }
+            else
+            {
+                var data = ReadExactly(((header[2] << 8) | header[3]) - 8);
+                if (data == null) return (0, 0, 0, null);
+                Append(sid, header, data);
+            }
+            if ((header[1] & 0x01) != 0)
+            {
+                var (body, status) = partial[sid];
+                partial.Remove(sid);
+                return (sid, header[0], status, body.ToArray());
+            }
         }
-        return (type, first, body.ToArray());
+    }
+
+    private void Append(ushort sid, byte[] header, byte[] data)
+    {
+        if (!partial.TryGetValue(sid, out var message))
+            partial[sid] = message = (new MemoryStream(), header[1]);
+        message.body.Write(data);
     }
 
     private byte[] ReadExactly(int count)
@@ -168,7 +202,7 @@ public class Session
         return buffer;
     }
 
-    private void Send(TdsWriter reply)
+    private void Send(ushort sid, TdsWriter reply)
     {
         var data = reply.ToArray();
         int max = packetSize - 8, offset = 0;
@@ -184,15 +218,33 @@ public class Session
             packet[3] = (byte)((chunk + 8) & 0xFF);
             packet[6] = id++;
             Buffer.BlockCopy(data, offset, packet, 8, chunk);
-            stream.Write(packet);
+            if (received.ContainsKey(sid)) SendSmp(sid, SmpData, packet);
+            else stream.Write(packet);
             offset += chunk;
         } while (offset < data.Length);
     }
 
-    private static void AnswerPreLogin(TdsWriter reply)
+    private void SendSmp(ushort sid, byte flags, byte[] payload)
     {
-        // VERSION, ENCRYPTION (2: not supported), INSTOPT, THREADID, MARS (off); then the terminator.
-        byte[][] values = { new byte[] { 13, 0, 0x0F, 0xA0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[4], new byte[] { 0 } };
+        var header = new byte[16];
+        header[0] = Smp;
+        header[1] = flags;
+        BitConverter.GetBytes(sid).CopyTo(header, 2);
+        BitConverter.GetBytes(16 + payload.Length).CopyTo(header, 4);
+        BitConverter.GetBytes(flags == SmpData ? ++sent[sid] : sent[sid]).CopyTo(header, 8);
+        BitConverter.GetBytes(received[sid] + 1000).CopyTo(header, 12);
+        stream.Write(header);
+        stream.Write(payload);
+    }
+
+    private static void AnswerPreLogin(byte[] body, TdsWriter reply)
+    {
+        // MARS as the client asks for it.
+        byte mars = 0;
+        for (int i = 0; body[i] != 0xFF; i += 5)
+            if (body[i] == 4) mars = body[(body[i + 1] << 8) | body[i + 2]];
+        // VERSION, ENCRYPTION (2: not supported), INSTOPT, THREADID, MARS; then the terminator.
+        byte[][] values = { new byte[] { 13, 0, 0x0F, 0xA0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[4], new byte[] { mars } };
         int offset = values.Length * 5 + 1;
         for (int i = 0; i < values.Length; i++)
         {

@@ -1241,6 +1241,7 @@ namespace ScaleComm.WcfService.Business
             {
                 result.Add(new WcfScale
                 {
+                    Code = scale.Code,
                     Display = scale.Display,
                     Group = scale.Group,
                     IpAddress = scale.IPAddress,
@@ -1265,6 +1266,7 @@ namespace ScaleComm.WcfService.Business
             {
                 result.Add(new WcfScale
                 {
+                    Code = scale.Code,
                     Display = scale.Display,
                     Group = scale.Group,
                     IpAddress = scale.IPAddress,
