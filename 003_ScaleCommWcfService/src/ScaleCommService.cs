@@ -46,7 +46,7 @@ namespace ScaleComm.WcfService
                     else
                     {
                         //Send Was not success
-                        sl.UpdateScaleItemStatus(scales, items, ScaleComm.DataContext.Enumerations.SendStatus.Failure);
+                        sl.UpdateScaleItemStatus(scales, items, ScaleComm.DataContext.Enumerations.SendStatus.Queued);
                         retVal.Messages = new string[] { 
                                 "بعضی کالا هافرستاده نشدند و در صف ارسال مجدد قرار گرفنتد "
                             };

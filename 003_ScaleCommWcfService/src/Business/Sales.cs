@@ -161,21 +161,25 @@ namespace ScaleComm.WcfService.Business
                excp = SendToScale(scaleItem,out message);
 
                 if (excp == "OK")
+                {
                     result.SentCount += 1;
+                    scaleItem.SendStatus = SendStatus.Success;
+                }
                 else
                 {
                     // RetryCount counts failed sends. An item whose next count still fits within
                     // SendMaxRetryCount is counted as queued, otherwise as failed; with a maximum
-                    // of 3, the third failure is still queued and the fourth is failed. The status
-                    // itself is not changed here.
+                    // of 3, the third failure is still queued and the fourth is failed. A failed
+                    // send leaves the status as it is.
                     if ( (scaleItem.RetryCount + 1) <= ScaleCommDataContext.DefaultConfiguration.SendMaxRetryCount)
                         result.QueuedCount += 1;
                     else
                         result.FailedCount += 1;
 
                     scaleItem.RetryCount = scaleItem.RetryCount + 1;
-                    Context.SaveChanges();
                 }
+                Context.Entry(scaleItem).State = EntityState.Modified;
+                Context.SaveChanges();
             }
 
             return result;
@@ -446,15 +450,15 @@ namespace ScaleComm.WcfService.Business
 
         public bool UpdateScaleItemStatus(WcfScale scale, WcfItem item, SendStatus status)
         {
-            // The ScaleItem is found by item code alone; the scale parameter is not used, so the
-            // first row for that item on any scale is the one changed.
-            var scaleItem = Context.ScaleItems.FirstOrDefault(c => c.Item.Code == item.Code);
+            // The ScaleItem is found by item code and scale code.
+            var scaleItem = Context.ScaleItems.FirstOrDefault(c => c.Item.Code == item.Code && c.Scale.Code == scale.Code);
             if (scaleItem != null)
             {
                 scaleItem.SendStatus = status;
                 // Only a move to Queued counts as a retry.
                 if (status == SendStatus.Queued)
                     scaleItem.RetryCount++;
+                Context.Entry(scaleItem).State = EntityState.Modified;
                 return SaveChanges();
             }
             else return true;
@@ -939,9 +943,10 @@ namespace ScaleComm.WcfService.Business
         {
             List<WcfSalesReceipt> saleReceipts = new List<WcfSalesReceipt>();
 
-            // The unfiltered query is replaced when scales are given. The date parameters are not
-            // applied in either query.
+            // The query of every scale is replaced when scales are given; both keep the receipts
+            // whose scale sales time lies in the range.
             var receiptItems = from receiptItem in Context.ReceiptItems.Include("SalesReceipt").Include("Scale").Include("Item")
+                               where receiptItem.SalesReceipt.ScaleSalesTime >= saleTimeFrom && receiptItem.SalesReceipt.ScaleSalesTime <= salesTimeTo
                                orderby receiptItem.SalesReceipt.ReceiptNumber
                                select new
                                {
@@ -961,6 +966,7 @@ namespace ScaleComm.WcfService.Business
                 var scaleIDs = scalesToBeRecieved.Select(c => c.Id).ToArray();
                 receiptItems = from receiptItem in Context.ReceiptItems.Include("SalesReceipt").Include("Scale").Include("Item")
                                where scaleIDs.Contains(receiptItem.SalesReceipt.Scale.Id)
+                               && receiptItem.SalesReceipt.ScaleSalesTime >= saleTimeFrom && receiptItem.SalesReceipt.ScaleSalesTime <= salesTimeTo
                                orderby receiptItem.SalesReceipt.ReceiptNumber
                                select new
                                {
@@ -1219,7 +1225,7 @@ namespace ScaleComm.WcfService.Business
                 if ((scale != null))
                 {
                     //check if the item is not already added for scale's list
-                    if(!Context.ScaleItems.Any(c => c.Item.Code == currentItem.Code))
+                    if(!Context.ScaleItems.Any(c => c.Item.Code == currentItem.Code && c.Scale.Id == scale.Id))
                     Context.ScaleItems.Add(new ScaleItem { 
                         Scale = scale, Item = currentItem, BatchNumber = batchNumber ,
                         SendStatus = SendStatus.Pending,DirectKey = currentItem.DirectKey
@@ -1584,6 +1590,7 @@ namespace ScaleComm.WcfService.Business
             {
                 // Throws on an unknown code; the catch returns Failure.
                 var scale = Context.Scales.FirstOrDefault(c => c.Code == wcfScale.Code);
+                var listenerChanged = wcfScale.IpAddress != scale.IPAddress || wcfScale.TxPort != scale.TxPortNumber || wcfScale.RxPort != scale.RxPortNumber;
                 scale.Code = wcfScale.Code;
                 scale.Display = wcfScale.Display;
                 scale.Group = wcfScale.Group;
@@ -1597,9 +1604,8 @@ namespace ScaleComm.WcfService.Business
                 Context.Entry(scale).State = EntityState.Modified;
                 Context.SaveChanges();
 
-                // The scale already carries the new values, so this comparison never detects a
-                // change and the listener is not restarted.
-                if (wcfScale.IpAddress != scale.IPAddress || wcfScale.TxPort != scale.TxPortNumber || wcfScale.RxPort != scale.RxPortNumber)
+                // A changed address or port restarts the listener.
+                if (listenerChanged)
                 {
                     StopRecieving(scale);
                     StartRecieving(scale);
