@@ -179,7 +179,9 @@ namespace ScaleComm.WcfService.Business
                     scaleItem.RetryCount = scaleItem.RetryCount + 1;
                 }
                 Context.Entry(scaleItem).State = EntityState.Modified;
-                Context.SaveChanges();
+                // A row changed elsewhere is read again and sent on the next run.
+                if (!SaveChanges())
+                    Context.Entry(scaleItem).Reload();
             }
 
             return result;
@@ -222,6 +224,8 @@ namespace ScaleComm.WcfService.Business
                 }
                 catch (Exception e)
                 {
+                    // A row changed elsewhere is read again, so the next ping can save it.
+                    Context.Entry(scale).Reload();
                     Log.CreateLog(e.GetFullMessage());
                 }
             }
@@ -1335,7 +1339,8 @@ namespace ScaleComm.WcfService.Business
         {
             try
             {
-                var title = wcfConfig.Title.Trim();
+                // Title is no data member, so it comes as null over SOAP.
+                var title = wcfConfig.Title?.Trim();
                 Configuration dbConfig=null;
 
                 if (!string.IsNullOrEmpty(title))
@@ -1636,7 +1641,9 @@ namespace ScaleComm.WcfService.Business
                     }
                     catch (Exception)
                     {
-                        //if there was reference for soft delete
+                        //if there was reference for soft delete; the failed removal is undone first,
+                        //so the scale keeps its booth
+                        Context.Entry(scale).Reload();
                         scale.IsDeleted = true;
                         Context.Entry(scale).State = EntityState.Modified;
                         Context.SaveChanges();
