@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-runner=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 
 start_sqlserver() {   # data folder
     dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 "$1" --create ScaleComm > "$1/sqlserver.log" 2>&1 &
@@ -35,8 +35,8 @@ case "${1:-}" in
         mkdir -p data
         start_sqlserver "$PWD/data"
         echo "ScaleComm runs in network namespace of PID $$; reach it with: nsenter -t $$ -n curl http://127.0.0.1:2016/ScaleCommRESTService/JSON/GetBooth"
-        cd 004_ScaleCommWinService/bin/Debug/net48
-        mono-service --no-daemon -l:"$(mktemp -u)" -d:. ScaleComm.WinService.exe ;;
+        (cd 004_ScaleCommWinService/bin/Debug/net48 && mono-service --no-daemon -l:"$(mktemp -u)" -d:. ScaleComm.WinService.exe) || true
+        kill %1 2>/dev/null || true ;;
     *)
         sed -n '2,4p' "$0"; exit 2 ;;
 esac
