@@ -20,7 +20,6 @@ namespace ScaleComm.Tests
     public class ServiceFixture : IDisposable
     {
         public const string RestBase = "http://127.0.0.1:2016/ScaleCommRESTService/";
-        public const int TimerSeconds = 2;
         private readonly StartableService service = new StartableService();
 
         public ServiceFixture()
@@ -30,7 +29,9 @@ namespace ScaleComm.Tests
             {
                 cfg = db.Configurations.First();
                 cfg.PingTimerEnabled = cfg.SendTimerEnabled = true;
-                cfg.PingTimerIntervalSeconds = cfg.SendTimerIntervalSeconds = TimerSeconds;
+                // Both timers share the service's Sales instance: they tick at different intervals.
+                cfg.PingTimerIntervalSeconds = 3;
+                cfg.SendTimerIntervalSeconds = 2;
                 cfg.SendMaxRetryCount = 3;
                 db.Entry(cfg).State = EntityState.Modified;
                 db.SaveChanges();
@@ -38,6 +39,10 @@ namespace ScaleComm.Tests
             ScaleCommDataContext.DefaultConfiguration = null;
             service.Start();
             Soap = new ChannelFactory<IScaleCommService>(new BasicHttpBinding(), "http://127.0.0.1:2015/ScaleCommWCFService").CreateChannel();
+            // Mono's channel factory, like its listener, leaves an ambient transaction on the thread
+            // that opens it; the tests' own database work must not join it.
+            ((ICommunicationObject)Soap).Open();
+            System.Transactions.Transaction.Current = null;
         }
 
         public IScaleCommService Soap { get; }
