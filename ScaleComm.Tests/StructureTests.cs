@@ -59,6 +59,7 @@ namespace ScaleComm.Tests
             // A changed address restarts the scale's listener on its port.
             Assert.Equal(EntityChangeResult.Success, service.Soap.EditScale(new WcfScale { Code = 21, IpAddress = "127.0.0.23", BoothCode = 21, RxPort = 3000 }));
             Assert.Contains(service.Soap.GetScale(), s => s.Code == 21 && s.IpAddress == "127.0.0.23");
+            Assert.Contains(ScaleComm.WcfService.Business.Sales.ListenerDictionary.Keys, s => s.Code == 21 && s.IPAddress == "127.0.0.23");
 
             Assert.Equal(EntityChangeResult.Success, service.Soap.DeleteScale(new WcfScale { Code = 21 }));
             Assert.DoesNotContain(service.Soap.GetScale(), s => s.Code == 21);

@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 public class Executor : IDisposable
 {
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-    private static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1";
+    public static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1";
 
     private SqliteConnection connection;
     private string database;
@@ -115,8 +115,7 @@ public class Executor : IDisposable
             char c = sql[i];
             if (c == '\'')
             {
-                int end = i + 1;
-                while (end < sql.Length && !(sql[end] == '\'' && (end + 1 >= sql.Length || sql[end + 1] != '\''))) end += sql[end] == '\'' ? 2 : 1;
+                int end = SqlRewriter.LiteralEnd(sql, i);
                 current.Append(sql, i, Math.Min(end + 1, sql.Length) - i);
                 i = end;
                 continue;

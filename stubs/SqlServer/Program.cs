@@ -100,7 +100,7 @@ public class Session
             {
                 var (sid, type, status, body) = ReadMessage();
                 if (body == null) break;
-                if (Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1") Console.WriteLine($"message {type} status {status} session {sid} from {client.Client.RemoteEndPoint}");
+                if (Executor.Trace) Console.WriteLine($"message {type} status {status} session {sid} from {client.Client.RemoteEndPoint}");
                 var reply = new TdsWriter();
                 // A pooled connection comes back with the reset flag: it starts over as a new login,
                 // keeping its transaction where the flag says so.

@@ -67,13 +67,20 @@ public static class SqlRewriter
                 break;
             }
             result.Append(rewrite(sql.Substring(i, start - i), true, afterLiteral));
-            int end = start + 1;
-            while (end < sql.Length && !(sql[end] == '\'' && (end + 1 >= sql.Length || sql[end + 1] != '\''))) end += sql[end] == '\'' ? 2 : 1;
+            int end = LiteralEnd(sql, start);
             result.Append(sql, start, Math.Min(end + 1, sql.Length) - start);
             i = end + 1;
             afterLiteral = true;
         }
         return result.ToString();
+    }
+
+    /// <summary>The index of the quote that closes the string literal opening at start.</summary>
+    public static int LiteralEnd(string sql, int start)
+    {
+        int end = start + 1;
+        while (end < sql.Length && !(sql[end] == '\'' && (end + 1 >= sql.Length || sql[end + 1] != '\''))) end += sql[end] == '\'' ? 2 : 1;
+        return end;
     }
 
     /// <summary>TOP (n) becomes LIMIT n at the end of the same nesting level.</summary>
@@ -86,7 +93,7 @@ public static class SqlRewriter
             int depth = 0, end = m.Index + m.Length;
             for (; end < sql.Length; end++)
             {
-                if (sql[end] == '\'') end = sql.IndexOf('\'', end + 1);
+                if (sql[end] == '\'') end = LiteralEnd(sql, end);
                 else if (sql[end] == '(') depth++;
                 else if (sql[end] == ')' && --depth < 0) break;
             }
