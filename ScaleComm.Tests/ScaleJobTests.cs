@@ -217,6 +217,8 @@ namespace ScaleComm.Tests
             Assert.Equal(EntityChangeResult.Success, service.Soap.DeleteScale(new WcfScale { Code = 42 }));
             Assert.True(ServiceFixture.Db(db => db.Scales.First(s => s.Code == 42).IsDeleted));
             Assert.DoesNotContain(service.Soap.GetScale(), s => s.Code == 42);
+            // It keeps its booth.
+            Assert.Contains(service.Soap.GetScaleByBooth(41), s => s.Code == 42);
         }
     }
 }
