@@ -143,10 +143,12 @@ namespace ScaleComm.Tests
                     ServiceFixture.Register(2, 4101, 500, 500, 1000, 1400, "1500150702", ServiceFixture.Article2(4102, 100, 900, 900)))),
                 Task.Run(() => ServiceFixture.SendRegisters("127.0.0.99", 3041,
                     ServiceFixture.Register(9, 4101, 1000, 1000, 1000, 1000, "1430150702"))));
+            ServiceFixture.WaitFor(() => ServiceFixture.Db(db => db.ReceiptItems.Count(i => i.SalesReceipt.Scale.Code == 41)), n => n == 3);
             // Not at the same time as scale 41: SaveReceipts takes the newest receipt id as its own.
             ServiceFixture.SendRegisters("127.0.0.42", 3042,
                 ServiceFixture.Register(7, 4101, 1000, 1000, 1000, 1000, "1200150702"),
                 ServiceFixture.Register(8, 4199, 1000, 1000, 1000, 1000, "1200150702"));
+            ServiceFixture.WaitFor(() => ServiceFixture.Db(db => db.SalesReceipt.Count(r => r.Scale.Code == 42)), n => n == 2);
             return true;
         }
 

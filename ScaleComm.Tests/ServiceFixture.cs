@@ -37,6 +37,9 @@ namespace ScaleComm.Tests
                 db.SaveChanges();
             }
             ScaleCommDataContext.DefaultConfiguration = null;
+            // The service sleeps on pool threads while it receives, and SqlClient's MARS reads need
+            // pool threads too: the tests do not wait for the pool to grow.
+            ThreadPool.SetMinThreads(32, 32);
             service.Start();
             Soap = new ChannelFactory<IScaleCommService>(new BasicHttpBinding(), "http://127.0.0.1:2015/ScaleCommWCFService").CreateChannel();
             // Mono's channel factory, like its listener, leaves an ambient transaction on the thread

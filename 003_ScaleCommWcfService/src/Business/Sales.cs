@@ -587,11 +587,9 @@ namespace ScaleComm.WcfService.Business
             Scale currentScale = (Scale)asyncResult.AsyncState;
             TcpListener listenser=null;
 
-            if (ListenerDictionary.Keys.Contains(currentScale))
-            {
-                listenser = ListenerDictionary[currentScale];
-            }
-            else return;
+            // StopRecieving removes the entry while this callback may run, so it is looked up once.
+            if (!ListenerDictionary.TryGetValue(currentScale, out listenser))
+                return;
 
             // The callback also fires when the listener is stopped; a missing, stopped or unbound
             // listener ends the accept chain here without re-arming.
