@@ -27,7 +27,7 @@ case "${1:-}" in
         data=$(mktemp -d)
         start_sqlserver "$data"
         status=0
-        mono "$runner" ScaleComm.Tests/bin/Debug/net48/ScaleComm.Tests.dll -noshadow -parallel none || status=$?
+        timeout 1800 mono "$runner" ScaleComm.Tests/bin/Debug/net48/ScaleComm.Tests.dll -noshadow -parallel none || status=$?
         kill %1 2>/dev/null || true
         exit $status ;;
     inside-start)
