@@ -41,8 +41,9 @@ namespace ScaleComm.DataContext
 		/// </summary>
 		public enum LogType
 		{
-			Information,
-			Exception
+			Notification,
+			Exception,
+			Information = Notification
 		}
 		#endregion
 
@@ -55,7 +56,7 @@ namespace ScaleComm.DataContext
 		/// </summary>
 		public static bool CreateLog(string message, ScaleCommDataContext context =null)
 		{
-			return CreateLog(LogType.Information, message);
+			return CreateLog(LogType.Notification, message);
 		}
 
 		public static bool CreateLog(Exception ex, ScaleCommDataContext context = null)

@@ -18,10 +18,14 @@ namespace ScaleComm.DataContext.Enumerations
 
 	public enum SendStatus
 	{
-		Pending=0,
-		Success=1,
-		Queued=2,
-		Failure=3
+		Stored=0,
+		Sent=1,
+		Queded=2,
+		Failed=3,
+		Pending=Stored,
+		Success=Sent,
+		Queued=Queded,
+		Failure=Failed
 	}
 
 	public enum ScaleModel
