@@ -64,11 +64,12 @@ namespace ScaleComm.Tests
             }
             Assert.Equal(SendStatus.Success, StatusOf(33, 3302));
 
-            var byCode = service.Soap.SyncItemsByScaleCode(new[] { 33, 34 }, new[] { Item(3303, "Plum", 300) });
+            var byCode = service.Soap.SyncItemsByScaleCode(new[] { 33, 34 }, new[] { Item(3303, "Plum", 300), Item(3301, "Cherry", 950) });
             Assert.Equal(ItemSyncStatus.Failure, byCode.Status);
             Assert.Equal("بعضی کالا هافرستاده نشدند و در صف ارسال مجدد قرار گرفنتد ", byCode.Messages.Single());
             Assert.Equal(SendStatus.Queued, StatusOf(33, 3303));
             Assert.Equal(SendStatus.Queued, StatusOf(34, 3303));
+            Assert.Equal(950, ServiceFixture.Db(db => db.Items.First(i => i.Code == 3301).Price));
         }
 
         [Fact]

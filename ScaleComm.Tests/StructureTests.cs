@@ -56,8 +56,11 @@ namespace ScaleComm.Tests
             Assert.Equal(new[] { 21 }, byBooth.Select(s => s.Code));
             Assert.Equal(3021, byBooth[0].TxPort);
 
-            // A changed address restarts the scale's listener on its port.
-            Assert.Equal(EntityChangeResult.Success, service.Soap.EditScale(new WcfScale { Code = 21, IpAddress = "127.0.0.23", BoothCode = 21, RxPort = 3000 }));
+            // A changed address restarts the scale's listener on its port; the scale moves to another booth.
+            service.Soap.AddBooth(new WcfBooth { Code = 24, Name = "Moved" });
+            Assert.Equal(EntityChangeResult.Success, service.Soap.EditScale(new WcfScale { Code = 21, IpAddress = "127.0.0.23", BoothCode = 24, RxPort = 3000 }));
+            Assert.Empty(service.Soap.GetScaleByBooth(21));
+            Assert.Equal(new[] { 21 }, service.Soap.GetScaleByBooth(24).Select(s => s.Code));
             Assert.Contains(service.Soap.GetScale(), s => s.Code == 21 && s.IpAddress == "127.0.0.23");
             Assert.Contains(ScaleComm.WcfService.Business.Sales.ListenerDictionary.Keys, s => s.Code == 21 && s.IPAddress == "127.0.0.23");
 
@@ -73,8 +76,9 @@ namespace ScaleComm.Tests
             Assert.Equal("1", ServiceFixture.Rest("JSON/AddScale?code=22&ip=127.0.0.24&boothcode=22"));
             Assert.Equal("2", ServiceFixture.Rest("JSON/AddScale?code=22&ip=127.0.0.25&boothcode=22"));
             Assert.Contains("{\"BoothCode\":22,\"Code\":22,\"Display\":null,\"IpAddress\":\"127.0.0.24\"", ServiceFixture.Rest("JSON/GetScale"));
-            Assert.Equal("1", ServiceFixture.Rest("JSON/EditScale?code=22&ip=127.0.0.26&boothcode=22"));
-            Assert.Contains("<IpAddress>127.0.0.26</IpAddress>", ServiceFixture.Rest("XML/GetScale"));
+            ServiceFixture.Rest("JSON/AddBooth?code=25&name=Moved%20over%20REST");
+            Assert.Equal("1", ServiceFixture.Rest("JSON/EditScale?code=22&ip=127.0.0.26&boothcode=25"));
+            Assert.Contains("{\"BoothCode\":25,\"Code\":22,\"Display\":null,\"IpAddress\":\"127.0.0.26\",\"RxPort\":3000", ServiceFixture.Rest("JSON/GetScale"));
             Assert.Equal("1", ServiceFixture.Rest("JSON/RemoveScale?code=22"));
             Assert.DoesNotContain("127.0.0.26", ServiceFixture.Rest("JSON/GetScale"));
         }

@@ -1,3 +1,4 @@
+using ScaleComm.DataContext;
 using ScaleComm.WcfService.Business;
 using ScaleComm.WcfService.Contracts.Entities;
 using ScaleComm.WcfService.Contracts.Enumerations;
@@ -172,7 +173,7 @@ namespace ScaleComm.WcfService
             EntityChangeResult retVal = EntityChangeResult.Failure;
             using (Sales sl = new Sales())
             {
-                retVal = sl.EditScale(new WcfScale() { Code = code, IpAddress = ip, BoothCode = boothCode });
+                retVal = sl.EditScale(new WcfScale() { Code = code, IpAddress = ip, BoothCode = boothCode, RxPort = ScaleCommDataContext.DefaultConfiguration.ScaleRxPortDefault });
             }
             return retVal;
         }

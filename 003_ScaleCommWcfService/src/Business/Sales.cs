@@ -103,11 +103,13 @@ namespace ScaleComm.WcfService.Business
                 scaleEntity.MasterAddress = scale.MasterAddress;
                 scaleEntity.RxPortNumber = scale.RxPort;
                 scaleEntity.TxPortNumber = scale.TxPort;
+                Context.Entry(scaleEntity).State = EntityState.Modified;
             }
 
             // The scale is saved first so that a new scale has an Id before ScaleItems that
-            // reference it are added.
-            SaveChanges();
+            // reference it are added. A row changed elsewhere, as by the ping timer, is read again.
+            if (!SaveChanges())
+                Context.Entry(scaleEntity).Reload();
 
             if (items != null)
             foreach (var item in items)
@@ -1222,6 +1224,7 @@ namespace ScaleComm.WcfService.Business
                 currentItem.Name = wcfItem.ItemName;
                 currentItem.Price = wcfItem.Price;
                 currentItem.Type = (DataContext.Enumerations.ItemType)Enum.Parse(typeof(DataContext.Enumerations.ItemType), wcfItem.Type.ToString());
+                Context.Entry(currentItem).State = EntityState.Modified;
 
 
                 if ((scale != null))
@@ -1605,6 +1608,8 @@ namespace ScaleComm.WcfService.Business
                 var booth = Context.Booths.FirstOrDefault(c => c.Code == wcfScale.BoothCode);
                 if (booth != null) scale.Booth = booth;
                 Context.Entry(scale).State = EntityState.Modified;
+                // The booth is a relationship, which only DetectChanges carries.
+                Context.ChangeTracker.DetectChanges();
                 Context.SaveChanges();
 
                 // A changed address or port restarts the listener.
