@@ -15,6 +15,7 @@ public class Executor : IDisposable
     private SqliteConnection connection;
     private string database;
     private bool inTransaction;
+    private bool changedRows;
 
     public Executor(string database) => Open(database);
 
@@ -62,8 +63,9 @@ public class Executor : IDisposable
             ushort more = (ushort)(i < statements.Count - 1 || inProc ? 0x01 : 0x00);
             try
             {
+                changedRows = false;
                 long count = Execute(statements[i], parameters, reply);
-                reply.DoneToken(done, (ushort)(more | (count >= 0 ? 0x10 : 0)), Math.Max(0, count));
+                reply.DoneToken(done, (ushort)(more | (count >= 0 ? 0x10 : 0)), Math.Max(0, count), changedRows ? (ushort)0xC5 : (ushort)0xC1);
             }
             catch (Exception e) when (e is SqliteException || e is SqlError || e is InvalidOperationException || e is FormatException)
             {
@@ -213,6 +215,8 @@ public class Executor : IDisposable
             command.Parameters.AddWithValue("@" + name, Values.ToSqlite(value));
         }
         using var reader = command.ExecuteReader();
+        // An INSERT, UPDATE or DELETE reports its rows as affected, as SQL Server does.
+        changedRows = reader.FieldCount == 0 && reader.RecordsAffected >= 0;
         if (reader.FieldCount == 0)
             return reader.RecordsAffected;
 

@@ -64,11 +64,12 @@ public class TdsWriter
 
     public void Done(ushort status, long rowCount) => DoneToken(0xFD, status, rowCount);
 
-    public void DoneToken(byte token, ushort status, long rowCount)
+    /// <summary>SqlClient counts rows affected only when the command is not a SELECT (0xC1).</summary>
+    public void DoneToken(byte token, ushort status, long rowCount, ushort command = 0xC1)
     {
         Byte(token);
         UInt16(status);
-        UInt16(0xC1);
+        UInt16(command);
         Int64(rowCount);
     }
 
