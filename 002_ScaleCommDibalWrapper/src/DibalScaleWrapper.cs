@@ -281,15 +281,13 @@ namespace ScaleComm.DibalWrapper
                 // counts always match what is marshalled. A null dibalItems array throws here and
                 // ends up in the catch.
                 itemSendResult = ItemsSend2(dibalScales, dibalScales.Length, dibalItems, dibalItems.Length, Convert.ToInt32(showWindow), closeTime);
+                message = "Finished";
             }
             catch (Exception)
             {
                 message = "FAIL";
             }
 
-            // This overwrites "FAIL" from the catch, so a caller always sees "Finished" after a
-            // call that was attempted. Only the returned string shows how the native side ended.
-            message = "Finished";
             return itemSendResult;
         }
 
@@ -532,19 +530,18 @@ namespace ScaleComm.DibalWrapper
             try
             {
                 var result = false;
-                // Characters 2-3 select the record kind. A register shorter than 15 characters
-                // throws ArgumentOutOfRangeException from Substring, including "HV" records.
+                // Characters 2-3 select the record kind. A register shorter than 4 characters, or an
+                // "HV" one shorter than 43, throws ArgumentOutOfRangeException from Substring.
                 var subregister = register.Substring(2, 2);
 
                 switch (subregister)
                 {
                     case "HV":
 
-                        // Index 14 is the single character that follows the two-letter kind, the
-                        // 2-character group, the 1-character key and the 6-digit ticket number:
-                        // 2+2+2+1+6 = 13 characters ahead of it plus one. Only an "HV" record with
-                        // "N" there returns true.
-                        if (register.Substring(14, 1) == "N")
+                        // Offset 42 is the CentQuickAnimal2 flag of Register_HV (field 14), after
+                        // 42 characters of the fields before it. Only an "HV" record with "N"
+                        // there returns true.
+                        if (register.Substring(42, 1) == "N")
                             result = true;
                         break;
 
@@ -625,7 +622,7 @@ namespace ScaleComm.DibalWrapper
         public string Rounding { get; set; }
 
         /// <summary>
-        /// This single character sits at offset 14, the position ManageRegister compares against
+        /// This single character sits at offset 42, the position ManageRegister compares against
         /// "N".
         /// </summary>
         [Field(14, 1)]

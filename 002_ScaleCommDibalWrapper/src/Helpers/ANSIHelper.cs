@@ -97,8 +97,7 @@ namespace ScaleComm.DibalWrapper.Helpers
         /// </summary>
         public static string EncodingConvert(string sourceText, Encoding sourceEncoding, Encoding targetEncoding)
         {
-            // Bytes come from the machine's ANSI code page (Encoding.Default), not from
-            // sourceEncoding, so the result depends on the system locale.
+            // Bytes come from sourceEncoding and are converted to targetEncoding.
             Encoding defaultEncoding = Encoding.Default;
             byte[] defaultBytes;
             byte[] bSourceEncoding;
@@ -109,10 +108,10 @@ namespace ScaleComm.DibalWrapper.Helpers
             {
 
                 //获取源编码数据// 
-                defaultBytes = defaultEncoding.GetBytes(sourceText);
+                defaultBytes = sourceEncoding.GetBytes(sourceText);
 
-                // This picks which encoding the default bytes are read as. When the source code
-                // page is the default one, the default encoding is used directly.
+                // When the source code page is the default one, the default encoding is used
+                // directly.
                 if (defaultEncoding.CodePage != sourceEncoding.CodePage)
                 {
                     bSourceEncoding = Encoding.Convert(sourceEncoding, targetEncoding, defaultBytes);
