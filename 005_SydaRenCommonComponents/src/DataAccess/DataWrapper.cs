@@ -97,8 +97,8 @@ namespace SydaRen.CommonComponents.DataAccess
 
             try
             {
-                // Errors inside the inner block are swallowed, so a failed query returns the rows
-                // read so far, often an empty list, and not null.
+                // Errors inside the inner block reach the outer one, so a failed query returns null
+                // and not the rows read so far.
                 SqlCommand command = null;
                 SqlDataReader reader = null;
                 try
@@ -154,6 +154,7 @@ namespace SydaRen.CommonComponents.DataAccess
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -180,8 +181,7 @@ namespace SydaRen.CommonComponents.DataAccess
         /// <returns></returns>
         public object ExecuteScalar(string commandText, List<SqlParameter> parameters = null, CommandType commandType = CommandType.Text)
         {
-            // Returns null both on failure and when the query produces no rows, so callers cannot
-            // tell the two apart.
+            // Returns null when the query produces no rows; a failure is thrown to the caller.
             object result = null;
 
             try
@@ -213,6 +213,7 @@ namespace SydaRen.CommonComponents.DataAccess
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -221,7 +222,7 @@ namespace SydaRen.CommonComponents.DataAccess
             }
             catch
             {
-                result = null;
+                throw;
             }
 
             return result;
@@ -236,7 +237,7 @@ namespace SydaRen.CommonComponents.DataAccess
         /// <returns></returns>
         public object ExecuteNonQuery(string commandText, List<SqlParameter> parameters = null, CommandType commandType = CommandType.Text)
         {
-            // Holds the affected-row count as a boxed int, or null when execution failed.
+            // Holds the affected-row count as a boxed int; a failure is thrown to the caller.
             object result = null;
 
             try
@@ -265,6 +266,7 @@ namespace SydaRen.CommonComponents.DataAccess
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -273,7 +275,7 @@ namespace SydaRen.CommonComponents.DataAccess
             }
             catch
             {
-                result = null;
+                throw;
             }
 
             return result;

@@ -27,7 +27,7 @@ namespace SydaRen.CommonComponents.DataAccess
                 UniqueError = Primary,
             }
 
-            public EFException(Exception ex)
+            public EFException(Exception ex) : base(ex.Message, ex)
             {
                 this.Type = ExceptionType.Unknown;
 
@@ -77,8 +77,7 @@ namespace SydaRen.CommonComponents.DataAccess
             }
 
             /// <summary>
-            /// The wrapped exception is not passed to the base class, so Message is the generic
-            /// default text and not the original error.
+            /// The wrapped exception's message; the exception itself is the InnerException.
             /// </summary>
             public override string Message
             {

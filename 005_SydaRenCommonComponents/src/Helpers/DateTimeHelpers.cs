@@ -129,10 +129,9 @@ namespace SydaRen.CommonComponents.Helpers
         /// <returns></returns>
         public static DateTime ToDateTime(this string dateTime, TimeOfDay timeOfDay)
         {
-            // Slashes, dashes and dots become spaces, so "1402/07/05" turns into "1402 07 05" and
-            // the fixed offsets below read " 0" and "7 " for month and day. Fixed offsets only fit
-            // input that has no separators, such as "14020705".
-            dateTime = dateTime.Replace('/', ' ').Replace('-', ' ').Replace('.', ' ').Trim();
+            // Slashes, dashes and dots are removed, so "1402/07/05" turns into "14020705" for the
+            // fixed offsets below.
+            dateTime = dateTime.Replace("/", "").Replace("-", "").Replace(".", "").Trim();
             PersianCalendar pc = new PersianCalendar();
             DateTime result = DateTime.MinValue;
             try
@@ -144,9 +143,9 @@ namespace SydaRen.CommonComponents.Helpers
                 switch (timeOfDay)
                 {
                     case TimeOfDay.Current:
-                        // DateTime.Now is read four times, so the parts can come from different
-                        // moments if the clock ticks over in between.
-                        result = pc.ToDateTime(year, month, day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
+                        // DateTime.Now is read once, so all parts come from the same moment.
+                        var now = DateTime.Now;
+                        result = pc.ToDateTime(year, month, day, now.Hour, now.Minute, now.Second, now.Millisecond);
                         break;
                     case TimeOfDay.Start:
                         result = pc.ToDateTime(year, month, day, 0, 0, 0, 0);

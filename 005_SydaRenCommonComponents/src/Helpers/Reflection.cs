@@ -51,8 +51,7 @@ namespace SydaRen.CommonComponents.Helpers
                 // If the Property has an Attribute Add it to the list
                 foreach (PropertyInfo property in pi)
                 {
-                    // Only properties whose first custom attribute is a FieldAttribute take part
-                    // in parsing.
+                    // Only properties with a FieldAttribute take part in parsing.
                     var attr = GetPropertyAttribute(property);
                     if (attr != null)
                         properties.Add(new CustomPropertyInfo() { PropertyInfo = property, AttributeValue = attr });
@@ -106,20 +105,22 @@ namespace SydaRen.CommonComponents.Helpers
 
                 properties = properties.OrderBy(property => property.AttributeValue.Order).ToList();
 
-                // Offsets come from the attribute widths alone, so this works exactly like the
-                // fixed-width parse and the delimiter argument is never read.
+                // The fields are split at the delimiter and taken in Order; the widths are not
+                // used.
+                var values = input.Split(deleimiter);
                 int startIndex = 0;
                 object objectValue = "";
                 foreach (var property in properties)
                 {
                     // Get The Actual Data for the Property
-                    objectValue = ConvertDataType(property.PropertyInfo, input.Substring(startIndex, property.AttributeValue.Length));
+                    objectValue = ConvertDataType(property.PropertyInfo, values[startIndex]);
                     property.PropertyInfo.SetValue(output, objectValue, null);
-                    startIndex += property.AttributeValue.Length;
+                    startIndex += 1;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
+                throw;
             }
 
             return output;
@@ -137,27 +138,26 @@ namespace SydaRen.CommonComponents.Helpers
 
             try
             {
-                // Lower-casing the whole input lets names match case-insensitively, but string
-                // values are stored in lower case too.
-                input = input.ToLower();
                 var parameters = input.Split(new char[] { deleimiter }, StringSplitOptions.RemoveEmptyEntries);
                 PropertyInfo[] properties = typeof(T).GetProperties();
                 object value = "";
 
                 foreach (string parameter in parameters)
                 {
-                    // A token is matched against property names in full, and the same token is
-                    // then passed on as the value.
-                    PropertyInfo p = properties.FirstOrDefault(c => c.Name.ToLower() == parameter);
+                    // Each token is a name and a value joined by '='; the name is matched against
+                    // property names regardless of case, and the value is kept as it is.
+                    var nameValue = parameter.Split(new char[] { '=' }, 2);
+                    PropertyInfo p = properties.FirstOrDefault(c => c.Name.ToLower() == nameValue[0].ToLower());
                     if (p != null)
                     {
-                        value = ConvertDataType(p, parameter);
+                        value = ConvertDataType(p, nameValue[1]);
                         p.SetValue(output, value, null);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
+                throw;
             }
 
             return output;
@@ -171,9 +171,9 @@ namespace SydaRen.CommonComponents.Helpers
         /// <returns></returns>
         private static object ConvertDataType(PropertyInfo property, string value)
         {
-            // Picks the conversion from the last dotted part of the type name. Nullable and other
-            // generic types fall through to the default and get the raw string.
-            switch (property.PropertyType.ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault().ToLower())
+            // Picks the conversion from the last dotted part of the type name; a nullable type is
+            // converted as its underlying type.
+            switch ((Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType).ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault().ToLower())
             {
                 case "byte":
                     return Convert.ToByte(value);
@@ -199,8 +199,8 @@ namespace SydaRen.CommonComponents.Helpers
                     return Convert.ToBoolean(value);
 
                 default:
-                    // For a non-string property, SetValue with a string throws, which the callers
-                    // swallow.
+                    // For a non-string property, SetValue with a string throws, which StringToClass
+                    // swallows and the other parsers pass on.
                     return value;
 
             }
@@ -209,13 +209,12 @@ namespace SydaRen.CommonComponents.Helpers
 
         #region Helper Methods
         /// <summary>
-        /// Only the first custom attribute is inspected; if it is a different attribute type, the
-        /// cast throws instead of returning null.
+        /// Returns the property's FieldAttribute, whatever other attributes it carries, or null.
         /// </summary>
         public static Attributes.FieldAttribute GetPropertyAttribute(PropertyInfo pInfo)
         {
             Attributes.FieldAttribute attribute = null;
-            var attributes = pInfo.GetCustomAttributes(true);
+            var attributes = pInfo.GetCustomAttributes(typeof(Attributes.FieldAttribute), true);
             if (attributes != null && attributes.Length > 0)
                 attribute = (Attributes.FieldAttribute)attributes[0];
 

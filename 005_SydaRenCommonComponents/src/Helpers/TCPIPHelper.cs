@@ -165,8 +165,8 @@ namespace SydaRen.CommonComponents.Helpers
             try
             {
                 // Ping.Send with only an address uses the library's default timeout and buffer.
-                Ping ping = new Ping();
-                reply = ping.Send(ipAddress);
+                using (Ping ping = new Ping())
+                    reply = ping.Send(ipAddress);
             }
             catch (PingException)
             {
