@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using ScaleComm.DataContext;
 using ScaleComm.DataContext.Enumerations;
@@ -86,22 +88,21 @@ namespace ScaleComm.Tests
         }
 
         [Fact]
-        public void AResendPastTheMaximumRetryCountIsCountedAsFailed()
+        public void AResendPastTheMaximumRetryCountIsMarkedFailedAndNotResent()
         {
             AddScale(36, 36);
             ServiceFixture.Rest("JSON/SyncItemScale?scaleCode=36&itemcode=3601&directkey=1&price=100&itemName=Lime");
             int max = ScaleCommDataContext.DefaultConfiguration.SendMaxRetryCount;
             Func<int> retries = () => ServiceFixture.Db(db => db.ScaleItems.First(s => s.Item.Code == 3601).RetryCount);
-            for (int i = 0; i <= max && retries() <= max; i++)
+            for (int i = 0; i <= max && StatusOf(36, 3601) == SendStatus.Queued; i++)
                 using (var sales = new Sales())
                     sales.ResendQueuedScaleItems();
 
-            ResendResult result;
+            Assert.Equal(SendStatus.Failure, StatusOf(36, 3601));
+            Assert.Equal(max + 1, retries());
             using (var sales = new Sales())
-                result = sales.ResendQueuedScaleItems();
-            Assert.True(result.FailedCount > 0);
-            Assert.True(retries() > max + 1);
-            Assert.Equal(SendStatus.Queued, StatusOf(36, 3601));
+                sales.ResendQueuedScaleItems();
+            Assert.Equal(max + 1, retries());
         }
 
         [Fact]
@@ -129,8 +130,9 @@ namespace ScaleComm.Tests
         }
 
         /// <summary>
-        /// Scale 41 sends two tickets (the second with a second article); an address that is no
-        /// scale sends to the same port; scale 42 sends a ticket and one whose item is unknown.
+        /// Scale 41 resets a connection, then sends two tickets (the second with a second article);
+        /// an address that is no scale sends to the same port; at the same time scale 42 sends a
+        /// ticket whose item is unknown, a ticket, and one whose date cannot be stored.
         /// </summary>
         private static bool ReceiveTickets()
         {
@@ -139,16 +141,26 @@ namespace ScaleComm.Tests
             ServiceFixture.Rest("JSON/SyncItemScale?scaleCode=41&itemcode=4101&directkey=1&price=1000&itemName=Apple41");
             ServiceFixture.Rest("JSON/SyncItemScale?scaleCode=41&itemcode=4102&directkey=2&price=900&itemName=Cherry41");
             Task.WaitAll(
-                Task.Run(() => ServiceFixture.SendRegisters("127.0.0.41", 3041,
-                    ServiceFixture.Register(1, 4101, 1500, 1500, 1000, 1500, "1430150702"),
-                    ServiceFixture.Register(2, 4101, 500, 500, 1000, 1400, "1500150702", ServiceFixture.Article2(4102, 100, 900, 900)))),
+                Task.Run(() =>
+                {
+                    // The scale first resets a connection at once, then one before the service reads it.
+                    foreach (int wait in new[] { 0, 1000 })
+                        using (var reset = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.41"), 0)) { LingerState = new LingerOption(true, 0) })
+                        {
+                            reset.Connect(IPAddress.Loopback, 3041);
+                            Thread.Sleep(wait);
+                        }
+                    ServiceFixture.SendRegisters("127.0.0.41", 3041,
+                        ServiceFixture.Register(1, 4101, 1500, 1500, 1000, 1500, "1430150702"),
+                        ServiceFixture.Register(2, 4101, 500, 500, 1000, 1400, "1500150702", ServiceFixture.Article2(4102, 100, 900, 900)));
+                }),
                 Task.Run(() => ServiceFixture.SendRegisters("127.0.0.99", 3041,
-                    ServiceFixture.Register(9, 4101, 1000, 1000, 1000, 1000, "1430150702"))));
+                    ServiceFixture.Register(9, 4101, 1000, 1000, 1000, 1000, "1430150702"))),
+                Task.Run(() => ServiceFixture.SendRegisters("127.0.0.42", 3042,
+                    ServiceFixture.Register(7, 4199, 1000, 1000, 1000, 1000, "1200150702"),
+                    ServiceFixture.Register(8, 4101, 1000, 1000, 1000, 1000, "1200150702"),
+                    ServiceFixture.Register(9, 4102, 1000, 1000, 1000, 1000, "0000000000"))));
             ServiceFixture.WaitFor(() => ServiceFixture.Db(db => db.ReceiptItems.Count(i => i.SalesReceipt.Scale.Code == 41)), n => n == 3);
-            // Not at the same time as scale 41: SaveReceipts takes the newest receipt id as its own.
-            ServiceFixture.SendRegisters("127.0.0.42", 3042,
-                ServiceFixture.Register(7, 4101, 1000, 1000, 1000, 1000, "1200150702"),
-                ServiceFixture.Register(8, 4199, 1000, 1000, 1000, 1000, "1200150702"));
             ServiceFixture.WaitFor(() => ServiceFixture.Db(db => db.SalesReceipt.Count(r => r.Scale.Code == 42)), n => n == 2);
             return true;
         }
@@ -162,8 +174,11 @@ namespace ScaleComm.Tests
             Assert.Equal(new[] { 1, 2 }, receipts.Select(r => r.ReceiptNumber));
             Assert.Equal(new[] { 1, 2 }, receipts.Select(r => r.Items));
             Assert.Equal(new DateTime(2023, 10, 7, 14, 30, 0), receipts[0].ScaleSalesTime);
-            // The register of an unknown item leaves its receipt without items.
-            Assert.Equal(0, ServiceFixture.Db(db => db.ReceiptItems.Count(i => i.SalesReceipt.ReceiptNumber == 8)));
+            // The register of an unknown item leaves its receipt without items, and the next is stored;
+            // the items of a receipt that could not be stored are not added to another.
+            Assert.Equal(0, ServiceFixture.Db(db => db.ReceiptItems.Count(i => i.SalesReceipt.ReceiptNumber == 7)));
+            Assert.Equal(new[] { 4101 }, ServiceFixture.Db(db => db.ReceiptItems.Where(i => i.SalesReceipt.ReceiptNumber == 8).Select(i => i.Item.Code).ToList()));
+            Assert.Equal(new[] { 7, 8 }, ServiceFixture.Db(db => db.SalesReceipt.Where(r => r.Scale.Code == 42).Select(r => r.ReceiptNumber).OrderBy(n => n).ToList()));
         }
 
         [Fact]
@@ -199,6 +214,7 @@ namespace ScaleComm.Tests
             Assert.Equal(3, sales.Split(new[] { "\"ItemCode\"" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("\"ItemCode\":4102,\"ItemName\":\"Cherry41\"", sales);
             Assert.Equal("[]", ServiceFixture.Rest("JSON/ReceiveSingleItemSales?scalecode=41&startdate=14020716&enddate=14020716"));
+            Assert.Equal(sales, ServiceFixture.Rest("JSON/ReceiveSingleItemSales?scalecode=41&startdate=1402-07-15&enddate=1402/07/15"));
         }
 
         [Fact]

@@ -67,6 +67,11 @@ namespace ScaleComm.Tests
             Assert.Equal(EntityChangeResult.Success, service.Soap.DeleteScale(new WcfScale { Code = 21 }));
             Assert.DoesNotContain(service.Soap.GetScale(), s => s.Code == 21);
             Assert.False(ServiceFixture.Db(db => db.Scales.Any(s => s.Code == 21)));
+
+            // A scale that a sync added has no listener; it is deleted all the same.
+            service.Soap.SyncScaleItems(new[] { new WcfScale { Code = 26, IpAddress = "127.0.0.28" } }, new WcfItem[0]);
+            Assert.Equal(EntityChangeResult.Success, service.Soap.DeleteScale(new WcfScale { Code = 26 }));
+            Assert.False(ServiceFixture.Db(db => db.Scales.Any(s => s.Code == 26)));
         }
 
         [Fact]

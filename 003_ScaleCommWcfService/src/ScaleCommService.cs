@@ -33,7 +33,7 @@ namespace ScaleComm.WcfService
                     string extraMessage = "";
 
                     //Send Items
-                    sendResult = sl.SendToScale(scales, items, out sendResult);
+                    sendResult = sl.SendToScale(scales, items, out extraMessage);
 
                     // Only the exact string "OK" counts as success; any other text marks the whole
                     // batch as Failure.

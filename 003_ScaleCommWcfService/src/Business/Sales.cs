@@ -156,9 +156,9 @@ namespace ScaleComm.WcfService.Business
             var excp = "";
             var message="";
             
-            // Changes are saved inside this loop while the queued items are still being enumerated
-            // from the query.
-            foreach (var scaleItem in GetScaleItemsByStatus(SendStatus.Queued))
+            // The queued items are read in full first, so that each change can be saved inside the
+            // loop.
+            foreach (var scaleItem in GetScaleItemsByStatus(SendStatus.Queued).ToList())
             {
                excp = SendToScale(scaleItem,out message);
 
@@ -170,13 +170,16 @@ namespace ScaleComm.WcfService.Business
                 else
                 {
                     // RetryCount counts failed sends. An item whose next count still fits within
-                    // SendMaxRetryCount is counted as queued, otherwise as failed; with a maximum
-                    // of 3, the third failure is still queued and the fourth is failed. A failed
-                    // send leaves the status as it is.
+                    // SendMaxRetryCount stays queued, otherwise it is marked failed and no longer
+                    // resent; with a maximum of 3, the third failure is still queued and the fourth
+                    // is failed.
                     if ( (scaleItem.RetryCount + 1) <= ScaleCommDataContext.DefaultConfiguration.SendMaxRetryCount)
                         result.QueuedCount += 1;
                     else
+                    {
                         result.FailedCount += 1;
+                        scaleItem.SendStatus = SendStatus.Failure;
+                    }
 
                     scaleItem.RetryCount = scaleItem.RetryCount + 1;
                 }
@@ -508,8 +511,9 @@ namespace ScaleComm.WcfService.Business
             finally
             {
                 // The entry is removed even when Stop threw, so a later StartRecieving creates a
-                // fresh listener.
-                ListenerDictionary.Remove(existingScale);
+                // fresh listener. A scale without a listener has no entry.
+                if (existingScale != null)
+                    ListenerDictionary.Remove(existingScale);
             }
 
             try
@@ -525,7 +529,8 @@ namespace ScaleComm.WcfService.Business
             }
             finally
             {
-                ClientDictionary.Remove(existingScale);
+                if (existingScale != null)
+                    ClientDictionary.Remove(existingScale);
             }
             return result;
         }
@@ -617,7 +622,16 @@ namespace ScaleComm.WcfService.Business
                 return;
             }
 
-            IPEndPoint remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
+            // A connection reset before this point has no remote end point any more.
+            IPEndPoint remoteEndPoint = null;
+            try
+            {
+                remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                Log.CreateLog(e);
+            }
 
             // A connection whose remote address does not match the scale's configured address is
             // closed without reading, and listening is re-armed so the scale's own connections are
@@ -670,7 +684,17 @@ namespace ScaleComm.WcfService.Business
             }
             catch (Exception e)
             {
+                // The broken connection is closed and the scale is listened to again.
                 Log.CreateLog(e);
+                client.Close();
+                try
+                {
+                    listenser.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
+                }
+                catch (Exception ex)
+                {
+                    Log.CreateLog(ex);
+                }
                 return;
             }
 
@@ -698,13 +722,18 @@ namespace ScaleComm.WcfService.Business
             }
             
             // The accepted client is remembered per scale so StopRecieving can close it; a newer
-            // connection replaces the older entry.
+            // connection closes and replaces the older entry. Scales deliver at the same time, so
+            // the shared dictionary is changed under a lock.
+            lock (ClientDictionary)
             if (!ClientDictionary.Keys.Contains(currentScale))
             {
                 ClientDictionary.Add(currentScale, client);
             }
             else
+            {
+                ClientDictionary[currentScale].Close();
                 ClientDictionary[currentScale] = client;
+            }
            
             var registers = Reflection.StringToClass<Register_LY>(registersString.ToArray());
 
@@ -774,10 +803,10 @@ namespace ScaleComm.WcfService.Business
             {
                 using (SydaRen.CommonComponents.DataAccess.DataWrapper dataWrapper = new SydaRen.CommonComponents.DataAccess.DataWrapper(ConnectionString))
                 {
-                    // Holds the id of the receipt inserted most recently; the items that follow
-                    // are written against it.
+                    // Holds the id of the receipt inserted most recently, or 0 when its insert
+                    // failed; the items that follow are written against it.
                     var newTicket = 0;
-                    var getLastIdQuery = "select max(Id) from SalesReceipts";
+                    var getLastIdQuery = "select max(Id) from SalesReceipts where Scale_Id = @Scale_Id and ReceiptNumber = @ReceiptNumber";
 
                     foreach (var register in registers)
                     {
@@ -801,20 +830,27 @@ namespace ScaleComm.WcfService.Business
                             try
                             {
                                 dataWrapper.ExecuteNonQuery("Sp_Insertsalesreceipt", queryParameters, CommandType.StoredProcedure);
-                                // The new receipt's id is read back as the largest Id in
-                                // SalesReceipts, and every item of this ticket is then linked to
-                                // that id. If the insert fails, newTicket keeps the previous
-                                // ticket's id (or 0 for the first ticket).
-                                newTicket = Convert.ToInt32(dataWrapper.ExecuteScalar(getLastIdQuery));
+                                // The new receipt's id is read back as the largest Id among this
+                                // scale's receipts with this number (a scale's registers are saved
+                                // one connection at a time), and every item of this ticket is then
+                                // linked to that id.
+                                newTicket = Convert.ToInt32(dataWrapper.ExecuteScalar(getLastIdQuery, new List<SqlParameter> {
+                                    new SqlParameter("Scale_Id", currentScale.Id), new SqlParameter("ReceiptNumber", currentReceipt.ReceiptNumber) }));
                             }
-                            catch (Exception)
-                            { }
+                            catch (Exception e)
+                            {
+                                Log.CreateLog(e);
+                                newTicket = 0;
+                            }
                         }
 
+                        // The items of a ticket whose receipt was not stored are not written.
+                        if (newTicket == 0)
+                            continue;
+
                         // ConvertToReceiptItem returns null when an item code is not found in
-                        // Items; iterating over that null throws, and the outer catch then logs it
-                        // and returns false for the rest of the batch.
-                        var receiptItems = ConvertToReceiptItem(register);
+                        // Items; such a register adds no items, and the rest of the batch is saved.
+                        var receiptItems = ConvertToReceiptItem(register) ?? new ReceiptItem[0];
 
                         foreach (ReceiptItem item in receiptItems)
                         {
@@ -1572,7 +1608,7 @@ namespace ScaleComm.WcfService.Business
             }
             catch (SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException e)
             {
-                // Other EFException types fall through and the method returns Success.
+                // Other EFException types are logged and return Failure.
                 switch (e.Type)
                 {
                     case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.DeleteReferenceError:
@@ -1580,6 +1616,9 @@ namespace ScaleComm.WcfService.Business
                     case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.UniqueError:
                     case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.UniqueIndexError:
                         return EntityChangeResult.Duplicate;
+                    default:
+                        Log.CreateLog(e);
+                        return EntityChangeResult.Failure;
                 }
             }
             catch (Exception e)

@@ -53,14 +53,16 @@ namespace ScaleComm.WcfService.Business
 
         public void Dispose()
         {
-            // Does nothing when the connection is already closed.
-            if (Context != null && Context.Database.Connection.State != System.Data.ConnectionState.Closed)
+            // Closes the connection if it is open, then releases the context.
+            if (Context != null)
             {
                 try
                 {
-                    Context.Database.Connection.Close();
-                    // Context is cleared only when Close succeeds, because a failing Close skips
-                    // this line.
+                    if (Context.Database.Connection.State != System.Data.ConnectionState.Closed)
+                        Context.Database.Connection.Close();
+                    Context.Dispose();
+                    // Context is cleared only when Close and Dispose succeed, because a failure
+                    // skips this line.
                     Context = null;
                 }
                 catch (Exception)
