@@ -77,6 +77,7 @@ namespace ScaleComm.WinService
             catch (Exception ex)
             {
                 Log.CreateLog(ex);
+                result = false;
             }
 
             if (result)
@@ -108,14 +109,17 @@ namespace ScaleComm.WinService
                     this.pingTimer.Stop();
                 }
 
+                // A host that failed to open is faulted and can only be aborted.
                 if (this.wcfServiceHost != null)
                 {
-                    this.wcfServiceHost.Close();
+                    if (this.wcfServiceHost.State == CommunicationState.Faulted) this.wcfServiceHost.Abort();
+                    else this.wcfServiceHost.Close();
                 }
 
                 if (this.restServiceHost != null)
                 {
-                    this.restServiceHost.Close();
+                    if (this.restServiceHost.State == CommunicationState.Faulted) this.restServiceHost.Abort();
+                    else this.restServiceHost.Close();
                 }
 
                 this.salesWrapper.StopRecieving();
