@@ -65,8 +65,8 @@ namespace ScaleComm.DataContext
 		}
 
 		/// <summary>
-		/// Writes only when no context is passed. A failed save is swallowed, and the method still
-		/// returns true. It returns false only if building the context throws.
+		/// Writes only when no context is passed. It returns false if building the context or
+		/// saving the entry throws.
 		/// </summary>
 		public static bool CreateLog(LogType type, string message , ScaleCommDataContext context = null)
 		{
@@ -89,7 +89,7 @@ namespace ScaleComm.DataContext
 						}
 						catch (Exception)
 						{
-
+							return false;
 						} 
 					}
 				}
