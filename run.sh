@@ -35,7 +35,7 @@ case "${1:-}" in
         mkdir -p data
         start_sqlserver "$PWD/data"
         echo "ScaleComm runs in network namespace of PID $$; reach it with: nsenter -t $$ -n curl http://127.0.0.1:2016/ScaleCommRESTService/JSON/GetBooth"
-        (cd 004_ScaleCommWinService/bin/Debug/net48 && mono-service --no-daemon -l:"$(mktemp -u)" -d:. ScaleComm.WinService.exe) || true
+        (cd ScaleComm.WinService/bin/Debug/net48 && mono-service --no-daemon -l:"$(mktemp -u)" -d:. ScaleComm.WinService.exe) || true
         kill %1 2>/dev/null || true ;;
     *)
         sed -n '2,4p' "$0"; exit 2 ;;
