@@ -42,8 +42,7 @@ namespace ScaleComm.DataContext
 		public enum LogType
 		{
 			Notification,
-			Exception,
-			Information = Notification
+			Exception
 		}
 		#endregion
 

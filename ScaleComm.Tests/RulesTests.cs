@@ -60,17 +60,17 @@ namespace ScaleComm.Tests
         [Fact]
         public void PersianDayIsReadFromStartToEnd()
         {
-            Assert.Equal(new DateTime(2023, 10, 7), "14020715".ToDateTime(DateTimeHelpers.TimeOfDay.StartTime));
-            Assert.Equal(new DateTime(2023, 10, 7, 23, 59, 59, 999), "14020715".ToDateTime(DateTimeHelpers.TimeOfDay.EndTime));
-            var e = Assert.Throws<Exception>(() => "1402".ToDateTime(DateTimeHelpers.TimeOfDay.StartTime));
+            Assert.Equal(new DateTime(2023, 10, 7), "14020715".ToDateTime(DateTimeHelpers.TimeOfDay.Start));
+            Assert.Equal(new DateTime(2023, 10, 7, 23, 59, 59, 999), "14020715".ToDateTime(DateTimeHelpers.TimeOfDay.End));
+            var e = Assert.Throws<Exception>(() => "1402".ToDateTime(DateTimeHelpers.TimeOfDay.Start));
             Assert.Equal("Invalid String Format", e.Message);
         }
 
         [Theory]
-        [InlineData("UNIQUE constraint failed: Booths.Code", EntityFrameworkWrapper.EFException.ExceptionType.UniqueIndexError)]
-        [InlineData("FOREIGN KEY constraint failed", EntityFrameworkWrapper.EFException.ExceptionType.DeleteReferenceError)]
-        [InlineData("The DELETE statement conflicted with the REFERENCE constraint", EntityFrameworkWrapper.EFException.ExceptionType.DeleteReferenceError)]
-        [InlineData("Violation of PRIMARY KEY constraint", EntityFrameworkWrapper.EFException.ExceptionType.UniqueError)]
+        [InlineData("UNIQUE constraint failed: Booths.Code", EntityFrameworkWrapper.EFException.ExceptionType.Unique)]
+        [InlineData("FOREIGN KEY constraint failed", EntityFrameworkWrapper.EFException.ExceptionType.ForeignKey)]
+        [InlineData("The DELETE statement conflicted with the REFERENCE constraint", EntityFrameworkWrapper.EFException.ExceptionType.ForeignKey)]
+        [InlineData("Violation of PRIMARY KEY constraint", EntityFrameworkWrapper.EFException.ExceptionType.Primary)]
         [InlineData("Timeout expired", EntityFrameworkWrapper.EFException.ExceptionType.Unknown)]
         public void SaveErrorsAreClassifiedByTheirMessage(string message, EntityFrameworkWrapper.EFException.ExceptionType type)
         {

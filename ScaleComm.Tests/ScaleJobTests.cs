@@ -43,7 +43,7 @@ namespace ScaleComm.Tests
                 Assert.Equal("{\"Messages\":null,\"Status\":1}", ServiceFixture.Rest("JSON/SyncItemScale?scaleCode=31&itemcode=3101&directkey=1&price=12345&itemName=Apple"));
                 Assert.Contains("M 3101 Apple 123.45\n", ServiceFixture.WaitFor(() => port.Received, r => r.Length > 0));
             }
-            Assert.Equal(SendStatus.Success, StatusOf(31, 3101));
+            Assert.Equal(SendStatus.Sent, StatusOf(31, 3101));
 
             var queued = ServiceFixture.Rest("XML/SyncItemScale?scaleCode=32&itemcode=3102&directkey=2&price=500&itemName=Pear");
             Assert.Contains("کالا فرستاده نشد و در صف ارسال مجدد قرار گرفت", queued);
@@ -64,7 +64,7 @@ namespace ScaleComm.Tests
                 Assert.Equal(ItemSyncStatus.Success, byBooth.Status);
                 Assert.Equal("A 3301 Cherry 9.00\nA 3302 Grape 7.00\n", ServiceFixture.WaitFor(() => port.Received, r => r.Length >= 36));
             }
-            Assert.Equal(SendStatus.Success, StatusOf(33, 3302));
+            Assert.Equal(SendStatus.Sent, StatusOf(33, 3302));
 
             var byCode = service.Soap.SyncItemsByScaleCode(new[] { 33, 34 }, new[] { Item(3303, "Plum", 300), Item(3301, "Cherry", 950) });
             Assert.Equal(ItemSyncStatus.Failure, byCode.Status);
@@ -82,7 +82,7 @@ namespace ScaleComm.Tests
             Assert.Equal(SendStatus.Queued, StatusOf(35, 3501));
             using (var port = new ScalePort("127.0.0.35"))
             {
-                Assert.Equal(SendStatus.Success, ServiceFixture.WaitFor(() => StatusOf(35, 3501), s => s == SendStatus.Success));
+                Assert.Equal(SendStatus.Sent, ServiceFixture.WaitFor(() => StatusOf(35, 3501), s => s == SendStatus.Sent));
                 Assert.Contains("M 3501 Lemon 2.50\n", port.Received);
             }
         }
@@ -98,7 +98,7 @@ namespace ScaleComm.Tests
                 using (var sales = new Sales())
                     sales.ResendQueuedScaleItems();
 
-            Assert.Equal(SendStatus.Failure, StatusOf(36, 3601));
+            Assert.Equal(SendStatus.Failed, StatusOf(36, 3601));
             Assert.Equal(max + 1, retries());
             using (var sales = new Sales())
                 sales.ResendQueuedScaleItems();

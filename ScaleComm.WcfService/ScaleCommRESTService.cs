@@ -268,8 +268,8 @@ namespace ScaleComm.WcfService
 
             // The start date is taken at the start of its day and the end date at the end of its
             // day, so equal start and end strings still cover one whole day.
-            DateTime receiptStart = startDate.ToDateTime(SydaRen.CommonComponents.Helpers.DateTimeHelpers.TimeOfDay.StartTime);
-            DateTime receiptEnd = endDate.ToDateTime(SydaRen.CommonComponents.Helpers.DateTimeHelpers.TimeOfDay.EndTime);
+            DateTime receiptStart = startDate.ToDateTime(SydaRen.CommonComponents.Helpers.DateTimeHelpers.TimeOfDay.Start);
+            DateTime receiptEnd = endDate.ToDateTime(SydaRen.CommonComponents.Helpers.DateTimeHelpers.TimeOfDay.End);
 
             using (Sales sl = new Sales())
             {

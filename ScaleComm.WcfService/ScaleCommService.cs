@@ -40,7 +40,7 @@ namespace ScaleComm.WcfService
                     if (sendResult == "OK")
                     {
                         //Send was success
-                        sl.UpdateScaleItemStatus(scales, items, ScaleComm.DataContext.Enumerations.SendStatus.Success);
+                        sl.UpdateScaleItemStatus(scales, items, ScaleComm.DataContext.Enumerations.SendStatus.Sent);
                         retVal.Status = ItemSyncStatus.Success;
                     }
                     else

@@ -304,18 +304,18 @@ namespace ScaleComm.WinService
         #region [Private Methods]
 
         /// <summary>
-        /// With the default of Both, the message is written to the database log as Information.
+        /// With the default of Both, the message is written to the database log as Notification.
         /// </summary>
         private void CreateLog(String message, LogMethod method = LogMethod.Both)
         {
             if (method == LogMethod.Both || method == LogMethod.Database)
             {
-                Log.CreateLog(Log.LogType.Information, message);
+                Log.CreateLog(Log.LogType.Notification, message);
             }
 
             if (method == LogMethod.Both || method == LogMethod.Eventlog)
             {
-                message = String.Format("{0} : {1}", Log.LogType.Information, message);
+                message = String.Format("{0} : {1}", Log.LogType.Notification, message);
             }
         }
 

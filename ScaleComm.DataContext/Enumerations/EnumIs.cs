@@ -20,12 +20,8 @@ namespace ScaleComm.DataContext.Enumerations
 	{
 		Stored=0,
 		Sent=1,
-		Queded=2,
-		Failed=3,
-		Pending=Stored,
-		Success=Sent,
-		Queued=Queded,
-		Failure=Failed
+		Queued=2,
+		Failed=3
 	}
 
 	public enum ScaleModel

@@ -165,7 +165,7 @@ namespace ScaleComm.WcfService.Business
                 if (excp == "OK")
                 {
                     result.SentCount += 1;
-                    scaleItem.SendStatus = SendStatus.Success;
+                    scaleItem.SendStatus = SendStatus.Sent;
                 }
                 else
                 {
@@ -178,7 +178,7 @@ namespace ScaleComm.WcfService.Business
                     else
                     {
                         result.FailedCount += 1;
-                        scaleItem.SendStatus = SendStatus.Failure;
+                        scaleItem.SendStatus = SendStatus.Failed;
                     }
 
                     scaleItem.RetryCount = scaleItem.RetryCount + 1;
@@ -292,10 +292,10 @@ namespace ScaleComm.WcfService.Business
                 Scale = scale,
                 Item = item,
                 BatchNumber = batchNumber,
-                SendStatus = SendStatus.Pending,
+                SendStatus = SendStatus.Stored,
                 DirectKey = item.DirectKey
             }; Context.ScaleItems.Add(scaleItem);
-            // The ScaleItem is saved as Pending before sending, so it is recorded even if the send
+            // The ScaleItem is saved as Stored before sending, so it is recorded even if the send
             // throws.
             Context.SaveChanges();
 
@@ -304,7 +304,7 @@ namespace ScaleComm.WcfService.Business
             var excp = SendToScale(scaleItem, out message);
             if (excp == "OK")
             {
-                scaleItem.SendStatus = SendStatus.Success;
+                scaleItem.SendStatus = SendStatus.Sent;
                 Context.Entry(scaleItem).State = EntityState.Modified;
                 result.Status = ItemSyncStatus.Success;
             }
@@ -1249,7 +1249,7 @@ namespace ScaleComm.WcfService.Business
                 if (scale != null)
                 {
                     Context.ScaleItems.Add(new ScaleItem { Scale = scale, Item = currentItem, 
-                        BatchNumber = batchNumber,SendStatus=SendStatus.Pending,DirectKey = currentItem.DirectKey });
+                        BatchNumber = batchNumber,SendStatus=SendStatus.Stored,DirectKey = currentItem.DirectKey });
                 }
             }
             else
@@ -1269,7 +1269,7 @@ namespace ScaleComm.WcfService.Business
                     if(!Context.ScaleItems.Any(c => c.Item.Code == currentItem.Code && c.Scale.Id == scale.Id))
                     Context.ScaleItems.Add(new ScaleItem { 
                         Scale = scale, Item = currentItem, BatchNumber = batchNumber ,
-                        SendStatus = SendStatus.Pending,DirectKey = currentItem.DirectKey
+                        SendStatus = SendStatus.Stored,DirectKey = currentItem.DirectKey
                     });
                 }
             }
@@ -1611,10 +1611,10 @@ namespace ScaleComm.WcfService.Business
                 // Other EFException types are logged and return Failure.
                 switch (e.Type)
                 {
-                    case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.DeleteReferenceError:
+                    case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.ForeignKey:
                         return EntityChangeResult.HasReferences;
-                    case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.UniqueError:
-                    case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.UniqueIndexError:
+                    case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.Primary:
+                    case SydaRen.CommonComponents.DataAccess.EntityFrameworkWrapper.EFException.ExceptionType.Unique:
                         return EntityChangeResult.Duplicate;
                     default:
                         Log.CreateLog(e);

@@ -22,9 +22,6 @@ namespace SydaRen.CommonComponents.DataAccess
                 Unique,
                 Primary,
                 Unknown,
-                DeleteReferenceError = ForeignKey,
-                UniqueIndexError = Unique,
-                UniqueError = Primary,
             }
 
             public EFException(Exception ex) : base(ex.Message, ex)

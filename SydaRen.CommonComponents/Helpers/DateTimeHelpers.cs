@@ -114,9 +114,7 @@ namespace SydaRen.CommonComponents.Helpers
         {
             Current,
             Start,
-            End,
-            StartTime = Start,
-            EndTime = End
+            End
         }
 
         /// <summary>
