@@ -33,17 +33,17 @@ namespace ScaleComm.DataContext
 		/// Cached on first read. A null result is not cached, so the next read tries the database
 		/// again.
 		/// </summary>
-		private static Booth dafaultBooth ;
-		public static Booth DefaualtBooth
+		private static Booth defaultBooth ;
+		public static Booth DefaultBooth
 		{
 			get
 			{
-				if (dafaultBooth == null)
+				if (defaultBooth == null)
 				{
-					dafaultBooth = InitializeBooth();
+					defaultBooth = InitializeBooth();
 				}
 
-				return dafaultBooth;
+				return defaultBooth;
 			}
 		}
 
@@ -105,7 +105,7 @@ namespace ScaleComm.DataContext
 		/// Leaves the connection closed and the defaults unchanged, and IsContextInitialized stays
 		/// false. The static initializers use this constructor.
 		/// </summary>
-		public ScaleCommDataContext(bool isInitilizing) { }
+		public ScaleCommDataContext(bool isInitializing) { }
 		#endregion
 		
 		#region DbSets
@@ -152,15 +152,15 @@ namespace ScaleComm.DataContext
 					{
 						// GetProperty returns null when a type lacks the property, and SetValue
 						// then throws.
-						PropertyInfo info1 = entry.Entity.GetType().GetProperty("TimeCreated");
-						info1.SetValue(entry.Entity, DateTime.Now, null);
-						info1 = entry.Entity.GetType().GetProperty("TimeModified");
-						info1.SetValue(entry.Entity, DateTime.Now, null);
+						PropertyInfo property = entry.Entity.GetType().GetProperty("TimeCreated");
+						property.SetValue(entry.Entity, DateTime.Now, null);
+						property = entry.Entity.GetType().GetProperty("TimeModified");
+						property.SetValue(entry.Entity, DateTime.Now, null);
 					}
 					else if (entry.State == EntityState.Modified)
 					{
-						var info1 = entry.Entity.GetType().GetProperty("TimeModified");
-						info1.SetValue(entry.Entity, DateTime.Now, null);
+						var property = entry.Entity.GetType().GetProperty("TimeModified");
+						property.SetValue(entry.Entity, DateTime.Now, null);
 					}
 				}
 			}

@@ -780,6 +780,6 @@ namespace ScaleComm.DibalWrapper
         public string Price { get; set; }
 
         [Field(5, 6)]
-        public string Undedefined { get; set; }
+        public string Undefined { get; set; }
     }
 }

@@ -275,7 +275,7 @@ namespace ScaleComm.WcfService
             {
                // Any failure parsing the date strings happens above, before any Sales instance is
                // opened.
-               rep= sl.ReceieveSingleItemReceipts(scaleCode, receiptStart, receiptEnd);
+               rep= sl.ReceiveSingleItemReceipts(scaleCode, receiptStart, receiptEnd);
             }
             return rep;
         }

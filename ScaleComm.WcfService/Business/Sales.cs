@@ -153,16 +153,16 @@ namespace ScaleComm.WcfService.Business
         public ResendResult ResendQueuedScaleItems()
         {
             var result = new ResendResult();
-            var excp = "";
+            var sendResult = "";
             var message="";
             
             // The queued items are read in full first, so that each change can be saved inside the
             // loop.
             foreach (var scaleItem in GetScaleItemsByStatus(SendStatus.Queued).ToList())
             {
-               excp = SendToScale(scaleItem,out message);
+               sendResult = SendToScale(scaleItem,out message);
 
-                if (excp == "OK")
+                if (sendResult == "OK")
                 {
                     result.SentCount += 1;
                     scaleItem.SendStatus = SendStatus.Sent;
@@ -301,8 +301,8 @@ namespace ScaleComm.WcfService.Business
 
 
             var message = "";
-            var excp = SendToScale(scaleItem, out message);
-            if (excp == "OK")
+            var sendResult = SendToScale(scaleItem, out message);
+            if (sendResult == "OK")
             {
                 scaleItem.SendStatus = SendStatus.Sent;
                 Context.Entry(scaleItem).State = EntityState.Modified;
@@ -386,51 +386,51 @@ namespace ScaleComm.WcfService.Business
             using (DibalScaleWrapper scaleWrapper = new DibalScaleWrapper(ScaleCommDataContext.DefaultConfiguration.ServerIpAddress))
             {
                 var scalesLen = scales.Count();
-                DibalScaleWrapper.DibalScale[] diblScales = new DibalScaleWrapper.DibalScale[scalesLen];
+                DibalScaleWrapper.DibalScale[] dibalScales = new DibalScaleWrapper.DibalScale[scalesLen];
 
                 for (int i = 0; i < scalesLen; i++)
                 {
-                    diblScales[i].display = "";
-                    diblScales[i].group = scales[i].Group;
-                    diblScales[i].IpAddress = scales[i].IpAddress;
-                    diblScales[i].logsPath = "";
-                    diblScales[i].masterAddress = scales[i].MasterAddress;
-                    diblScales[i].model = "500RANGE";
-                    diblScales[i].rxPort = scales[i].RxPort;
-                    diblScales[i].section = scales[i].Section;
-                    diblScales[i].txPort = scales[i].TxPort;
+                    dibalScales[i].display = "";
+                    dibalScales[i].group = scales[i].Group;
+                    dibalScales[i].IpAddress = scales[i].IpAddress;
+                    dibalScales[i].logsPath = "";
+                    dibalScales[i].masterAddress = scales[i].MasterAddress;
+                    dibalScales[i].model = "500RANGE";
+                    dibalScales[i].rxPort = scales[i].RxPort;
+                    dibalScales[i].section = scales[i].Section;
+                    dibalScales[i].txPort = scales[i].TxPort;
                 }
 
                 var itemsLen = items.Count();
-                DibalScaleWrapper.DibalItem2[] diblItems = new DibalScaleWrapper.DibalItem2[itemsLen];
+                DibalScaleWrapper.DibalItem2[] dibalItems = new DibalScaleWrapper.DibalItem2[itemsLen];
 
                 for (int j = 0; j < itemsLen; j++)
                 {
                     // The action is the first character of the enum name.
-                    diblItems[j].action = items[j].Action.ToString()[0];
-                    diblItems[j].alterPrice = items[j].AlterPrice;
-                    diblItems[j].code = items[j].Code;
-                    diblItems[j].directKey = items[j].DirectKey;
+                    dibalItems[j].action = items[j].Action.ToString()[0];
+                    dibalItems[j].alterPrice = items[j].AlterPrice;
+                    dibalItems[j].code = items[j].Code;
+                    dibalItems[j].directKey = items[j].DirectKey;
 
-                    diblItems[j].EAN13Format = items[j].EAN13Format;
-                    diblItems[j].EANScanner = items[j].EANScanner;
+                    dibalItems[j].EAN13Format = items[j].EAN13Format;
+                    dibalItems[j].EANScanner = items[j].EANScanner;
                     // DateTime.MinValue means no date and is sent as ten zeros.
-                    diblItems[j].expiryDate = items[j].ExpiryDate > DateTime.MinValue? items[j].ExpiryDate.ToPersianDate('-'): "0000000000";
-                    diblItems[j].extraDate = items[j].ExtraDate > DateTime.MinValue ? items[j].ExtraDate.ToPersianDate('-') : "0000000000";
-                    diblItems[j].itemName = items[j].ItemName;
-                    diblItems[j].itemName2 = items[j].ItemName2;
-                    diblItems[j].labelFormat = items[j].LabelFormat;
-                    diblItems[j].offerPrice = items[j].OfferPrice / 100d;
-                    diblItems[j].price = items[j].Price / 100d;
-                    diblItems[j].productClass = items[j].ProductClass;
-                    diblItems[j].productDirectNumber = items[j].ProductDirectNumber;
-                    diblItems[j].section = items[j].Section;
-                    diblItems[j].tare = items[j].Tare;
-                    diblItems[j].textG = items[j].TextG;
-                    diblItems[j].type = Convert.ToInt32(items[j].Type);
-                    diblItems[j].VATType = items[j].VATType;
+                    dibalItems[j].expiryDate = items[j].ExpiryDate > DateTime.MinValue? items[j].ExpiryDate.ToPersianDate('-'): "0000000000";
+                    dibalItems[j].extraDate = items[j].ExtraDate > DateTime.MinValue ? items[j].ExtraDate.ToPersianDate('-') : "0000000000";
+                    dibalItems[j].itemName = items[j].ItemName;
+                    dibalItems[j].itemName2 = items[j].ItemName2;
+                    dibalItems[j].labelFormat = items[j].LabelFormat;
+                    dibalItems[j].offerPrice = items[j].OfferPrice / 100d;
+                    dibalItems[j].price = items[j].Price / 100d;
+                    dibalItems[j].productClass = items[j].ProductClass;
+                    dibalItems[j].productDirectNumber = items[j].ProductDirectNumber;
+                    dibalItems[j].section = items[j].Section;
+                    dibalItems[j].tare = items[j].Tare;
+                    dibalItems[j].textG = items[j].TextG;
+                    dibalItems[j].type = Convert.ToInt32(items[j].Type);
+                    dibalItems[j].VATType = items[j].VATType;
                 }
-                result = scaleWrapper.ItemSend(diblScales, diblItems, false, 0, out message);
+                result = scaleWrapper.ItemSend(dibalScales, dibalItems, false, 0, out message);
             }
 
             return result;
@@ -560,20 +560,20 @@ namespace ScaleComm.WcfService.Business
             try
             {
                 IPAddress ipAddress = IPAddress.Parse(ScaleCommDataContext.DefaultConfiguration.ServerIpAddress);
-                TcpListener listenser = new TcpListener(ipAddress, scale.TxPortNumber);
-                listenser.Start();
+                TcpListener listener = new TcpListener(ipAddress, scale.TxPortNumber);
+                listener.Start();
 
                 // Dictionary keys are Scale entities, compared by reference unless Scale defines
                 // equality, so a Scale loaded again adds a new entry.
                 if (!ListenerDictionary.Keys.Contains(scale))
                 {
-                    ListenerDictionary.Add(scale, listenser);
+                    ListenerDictionary.Add(scale, listener);
                 }
                 else
-                    ListenerDictionary[scale] = listenser;
+                    ListenerDictionary[scale] = listener;
 
                 // Starts the accept chain; RecieveAndSave re-arms it after each connection.
-                var result = listenser.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), scale);
+                var result = listener.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), scale);
             }
             catch (System.Net.Sockets.SocketException e)
             {
@@ -592,15 +592,15 @@ namespace ScaleComm.WcfService.Business
         {
             IPAddress ipAddress = IPAddress.Parse(ScaleCommDataContext.DefaultConfiguration.ServerIpAddress);
             Scale currentScale = (Scale)asyncResult.AsyncState;
-            TcpListener listenser=null;
+            TcpListener listener=null;
 
             // StopRecieving removes the entry while this callback may run, so it is looked up once.
-            if (!ListenerDictionary.TryGetValue(currentScale, out listenser))
+            if (!ListenerDictionary.TryGetValue(currentScale, out listener))
                 return;
 
             // The callback also fires when the listener is stopped; a missing, stopped or unbound
             // listener ends the accept chain here without re-arming.
-            if (listenser == null || listenser.Server == null || !listenser.Server.IsBound)
+            if (listener == null || listener.Server == null || !listener.Server.IsBound)
                 return;
             System.Net.Sockets.TcpClient client=null;
             
@@ -609,7 +609,7 @@ namespace ScaleComm.WcfService.Business
             {
                 // EndAcceptTcpClient throws ObjectDisposedException once the listener has been
                 // stopped; the chain ends in that case too.
-                client = listenser.EndAcceptTcpClient(asyncResult);
+                client = listener.EndAcceptTcpClient(asyncResult);
             }
             catch (System.Net.Sockets.SocketException e)
             {
@@ -649,7 +649,7 @@ namespace ScaleComm.WcfService.Business
 
                 try
                 {
-                    listenser.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
+                    listener.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
                 }
                 catch (Exception e)
                 {
@@ -689,7 +689,7 @@ namespace ScaleComm.WcfService.Business
                 client.Close();
                 try
                 {
-                    listenser.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
+                    listener.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
                 }
                 catch (Exception ex)
                 {
@@ -751,7 +751,7 @@ namespace ScaleComm.WcfService.Business
             {
                 // Each accept handles one connection; the next one has to be requested explicitly
                 // or the scale would no longer be heard.
-                listenser.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
+                listener.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), currentScale);
             }
             catch (Exception e)
             {
@@ -1161,7 +1161,7 @@ namespace ScaleComm.WcfService.Business
             return receipt;
         }
 
-        public WcfSingleItemReceipt[] ReceieveSingleItemReceipts(int scaleCode, DateTime startDate, DateTime endDate)
+        public WcfSingleItemReceipt[] ReceiveSingleItemReceipts(int scaleCode, DateTime startDate, DateTime endDate)
         {
             List<WcfSingleItemReceipt> results = new List<WcfSingleItemReceipt>();
             var currentScale = Context.Scales.FirstOrDefault(c => c.Code == scaleCode);

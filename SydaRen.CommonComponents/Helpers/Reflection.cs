@@ -84,8 +84,8 @@ namespace SydaRen.CommonComponents.Helpers
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="input"></param>
-        /// <param name="deleimiter"></param>
-        public static T DelimitedStringToClass<T>(string input, char deleimiter)
+        /// <param name="delimiter"></param>
+        public static T DelimitedStringToClass<T>(string input, char delimiter)
         {
             T output = Activator.CreateInstance<T>();
 
@@ -107,7 +107,7 @@ namespace SydaRen.CommonComponents.Helpers
 
                 // The fields are split at the delimiter and taken in Order; the widths are not
                 // used.
-                var values = input.Split(deleimiter);
+                var values = input.Split(delimiter);
                 int startIndex = 0;
                 object objectValue = "";
                 foreach (var property in properties)
@@ -131,14 +131,14 @@ namespace SydaRen.CommonComponents.Helpers
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="input"></param>
-        /// <param name="deleimiter"></param>
-        public static T NamedParamStringToClass<T>(string input, char deleimiter)
+        /// <param name="delimiter"></param>
+        public static T NamedParamStringToClass<T>(string input, char delimiter)
         {
             T output = Activator.CreateInstance<T>();
 
             try
             {
-                var parameters = input.Split(new char[] { deleimiter }, StringSplitOptions.RemoveEmptyEntries);
+                var parameters = input.Split(new char[] { delimiter }, StringSplitOptions.RemoveEmptyEntries);
                 PropertyInfo[] properties = typeof(T).GetProperties();
                 object value = "";
 
