@@ -165,10 +165,9 @@ namespace ScaleComm.DataContext
 				}
 			}
 
-			int val;
 			try
 			{
-				val=base.SaveChanges();
+				return base.SaveChanges();
 			}
 			catch (Exception ex)
 			{
@@ -176,9 +175,6 @@ namespace ScaleComm.DataContext
 				// exception.
 				throw new EFException(ex);
 			}
-
-			return val;
-
 		}
 		#endregion
 

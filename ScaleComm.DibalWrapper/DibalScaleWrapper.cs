@@ -504,19 +504,12 @@ namespace ScaleComm.DibalWrapper
 
         private string ConvertByteArrayToString(byte[] msgBytes)
         {
-            var msgResult = string.Empty;
             try
             {
-                // This decode with the system default code page is computed but never returned.
-                // Only the culture-based result reaches the caller.
-                string decode = System.Text.Encoding.Default.GetString(msgBytes);
-
                 // Bytes are decoded with the ANSI code page of the calling thread's current
                 // culture. The same register bytes can therefore yield different text on machines
                 // or threads with different cultures.
-                msgResult = System.Text.Encoding.GetEncoding(System.Threading.Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(msgBytes);
-
-                return msgResult;
+                return System.Text.Encoding.GetEncoding(System.Threading.Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(msgBytes);
             }
             catch (Exception ex) { throw ex; }
         }

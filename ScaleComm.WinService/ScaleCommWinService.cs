@@ -29,13 +29,6 @@ namespace ScaleComm.WinService
         public ScaleCommWinService()
         {
             InitializeComponent();
-
-            try
-            {
-            }
-            catch (Exception ex)
-            {
-            }
         }
 
         #endregion
@@ -214,12 +207,12 @@ namespace ScaleComm.WinService
         /// </summary>
         private void pingTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            bool result = this.salesWrapper.PingScales();
+            this.salesWrapper.PingScales();
         }
 
         private void sendTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            ResendResult result = this.salesWrapper.ResendQueuedScaleItems();            
+            this.salesWrapper.ResendQueuedScaleItems();
         }
 
         #endregion
@@ -234,8 +227,7 @@ namespace ScaleComm.WinService
         {
             try
             {
-                Uri restAddress;
-                restAddress = new Uri(string.Format("http://{0}:{1}/ScaleCommRESTService", ScaleCommDataContext.DefaultConfiguration.ServerIpAddress, ScaleCommDataContext.DefaultConfiguration.RestServicePort));
+                Uri restAddress = new Uri(string.Format("http://{0}:{1}/ScaleCommRESTService", ScaleCommDataContext.DefaultConfiguration.ServerIpAddress, ScaleCommDataContext.DefaultConfiguration.RestServicePort));
 
                 this.restServiceHost = new WebServiceHost(typeof(ScaleCommRESTService), restAddress);
 		        this.restServiceHost.AddServiceEndpoint(typeof(IScaleCommRESTService), new WebHttpBinding(), String.Empty);

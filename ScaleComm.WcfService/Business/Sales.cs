@@ -573,7 +573,7 @@ namespace ScaleComm.WcfService.Business
                     ListenerDictionary[scale] = listener;
 
                 // Starts the accept chain; RecieveAndSave re-arms it after each connection.
-                var result = listener.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), scale);
+                listener.BeginAcceptTcpClient(new AsyncCallback(RecieveAndSave), scale);
             }
             catch (System.Net.Sockets.SocketException e)
             {
@@ -707,7 +707,7 @@ namespace ScaleComm.WcfService.Business
             {
 
                 index = i * RegisterLength;
-                string singleReceipt = Encoding.ASCII.GetString(bytes, index, RegisterLength); ;
+                string singleReceipt = Encoding.ASCII.GetString(bytes, index, RegisterLength);
 
                 // NUL padding is turned into spaces so the blank check below treats an all-zero
                 // slice as empty.

@@ -27,7 +27,6 @@ namespace SydaRen.CommonComponents.Helpers
                                             pc.GetMonth(datetime).ToString("00"),
                                             seperator,
                                             pc.GetDayOfMonth(datetime).ToString("00"));
-            pc = null;
             return date;
         }
 

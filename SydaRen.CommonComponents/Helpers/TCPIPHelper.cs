@@ -112,7 +112,7 @@ namespace SydaRen.CommonComponents.Helpers
             // exceptions.
             PingReply reply = GetPingReply(ipAddress);
             if (reply != null)
-                return reply.Status == IPStatus.Success ? true : false;
+                return reply.Status == IPStatus.Success;
             else
                 return false;
         }
@@ -126,7 +126,7 @@ namespace SydaRen.CommonComponents.Helpers
         {
             PingReply reply = GetPingReply(address);
             if (reply != null)
-                return reply.Status == IPStatus.Success ? true : false;
+                return reply.Status == IPStatus.Success;
             else
                 return false;
         }
