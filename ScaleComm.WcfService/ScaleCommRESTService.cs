@@ -215,7 +215,7 @@ namespace ScaleComm.WcfService
         /// Sends one item to one scale and returns whatever result Sales reports; it can be null if
         /// Sales returns null.
         /// </summary>
-        public ItemSyncResult SyncItemScale(int scaleCode, int itemCode, int directKey, double Price, string itemName)
+        public ItemSyncResult SyncItemScale(int scaleCode, int itemCode, int directKey, double price, string itemName)
         {
             ItemSyncResult sr = null;
             using (Sales sl = new Sales())
@@ -224,7 +224,7 @@ namespace ScaleComm.WcfService
                 {
                     Code = itemCode,
                     DirectKey = directKey,
-                    Price = Price,
+                    Price = price,
                     ItemName = itemName
                 });
             }

@@ -53,11 +53,11 @@ namespace ScaleComm.DibalWrapper.Helpers
         /// <returns>ANSI字符串</returns>
         public static string UnicodeToANSI(string sourceText, int codePage)
         {
-            Encoding ecnodingSrc = Encoding.Unicode;
+            Encoding sourceEncoding = Encoding.Unicode;
             // Encoding.GetEncoding throws for a code page the platform does not support.
-            Encoding ecnodingDist = Encoding.GetEncoding(codePage);
+            Encoding targetEncoding = Encoding.GetEncoding(codePage);
 
-            return EncodingConvert(sourceText, ecnodingSrc, ecnodingDist);
+            return EncodingConvert(sourceText, sourceEncoding, targetEncoding);
         }
 
         #endregion
@@ -83,10 +83,10 @@ namespace ScaleComm.DibalWrapper.Helpers
         /// <returns>Unicode字符串</returns>
         public static string ANSIToUnicode(string sourceText, int codePage)
         {
-            Encoding ecnodingSrc = Encoding.GetEncoding(codePage);
-            Encoding ecnodingDist = Encoding.Unicode;
+            Encoding sourceEncoding = Encoding.GetEncoding(codePage);
+            Encoding targetEncoding = Encoding.Unicode;
 
-            return EncodingConvert(sourceText, ecnodingSrc, ecnodingDist);
+            return EncodingConvert(sourceText, sourceEncoding, targetEncoding);
         }
 
 
